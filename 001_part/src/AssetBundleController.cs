@@ -130,7 +130,7 @@ public partial class AssetBundleController : SingletonMonobehaviour<AssetBundleC
     }
 
     public void LoadResAsync<T>(string assetBundleName, string assetName, System.Action<T> callBack) where T : Object {
-        StartCoroutine(ReallyLoadResAsync(assetBundleName, assetName, callBack));
+        StartCoroutine(ReallyLoadResAsync(assetBundleName, assetName, obj => callBack((T)obj)));
     }
 
     /// <summary>

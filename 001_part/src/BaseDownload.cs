@@ -23,7 +23,7 @@ public class BaseDownload<T1, T2> : IDispatchableTask {
     /// <summary>
     /// 处理请求的状态信息
     /// </summary>
-    public TaskCompletionSource<byte[]> completionSource;
+    public TaskCompletionSource<byte[]> completionSource = new TaskCompletionSource<byte[]>();
 
     /// <summary>
     /// 下载过程的回调

@@ -64,7 +64,7 @@ public class DownloadPanel : MonoBehaviour
     {
         // The downloader is expected under the build data folder, relative to the app's base
         // directory.
-        string path = AppDomain.CurrentDomain.BaseDirectory + "\\TallaRo_Data\\VersionManager\\version_downloader_win.exe";
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TallaRo_Data", "VersionManager", "version_downloader_win.exe");
 
         // 检查程序是否可用
         if (!File.Exists(path))

@@ -226,6 +226,9 @@ public class NetController : SingletonMonobehaviour<NetController> {
             Debug.LogWarning("Socket Receive failed "+ex.ToString());
             isConnectionError = true;
         }
+        catch(ObjectDisposedException)
+        {
+        }
     }
     /// <summary>
     /// Frame layout is a 2-byte little-endian length, then the name field, then the JSON body. The

@@ -73,6 +73,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
             SaveFromOssObject(ossObject, savePath);
         }
         actionByOnceEnd?.Invoke(ossObject, taskNumber);
+        completionSource.TrySetResult(useSave ? File.ReadAllBytes(savePath) : new BinaryReader(ossObject.Content).ReadBytes((int)ossObject.Content.Length));
     }
 
     /// <summary>
@@ -81,6 +82,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
     public override async Task StartInTask() {
         // Runs on a thread-pool thread. Callbacks given to this task must not touch Unity objects.
         await Task.Run(() => {
+            byte[] bytes = null;
             try {
                 GetObjectRequest request = new GetObjectRequest(bucketName, targetFileName);
                 request.StreamTransferProgress += streamTransferProgress;
@@ -90,6 +92,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
                 if (useSave) {
                     SaveFromOssObject(ossObject, savePath);
                 }
+                bytes = useSave ? File.ReadAllBytes(savePath) : new BinaryReader(ossObject.Content).ReadBytes((int)ossObject.Content.Length);
             } catch (OssException exception) {
                 Debug.LogError("Download failed, " + exception);
             } catch (Exception exception) {
@@ -98,6 +101,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
                 // Runs after failures too. ossObject may then be null, so actionByOnceEnd must
                 // handle that.
                 actionByOnceEnd?.Invoke(ossObject, taskNumber);
+                completionSource.TrySetResult(bytes);
             }
         });
     }

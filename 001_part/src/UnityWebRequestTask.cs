@@ -50,6 +50,7 @@ public class UnityWebRequestTask : BaseDownload<UnityWebRequest, int>, IAwaitabl
             // The request is disposed right after actionByOnceEnd, so handlers must read results
             // inside that callback.
             actionByOnceEnd?.Invoke(uwr, taskNumber);
+            completionSource.TrySetResult(useSave ? (uwr.error == null ? System.IO.File.ReadAllBytes(savePath) : null) : uwr.downloadHandler.data);
             uwr.Dispose();
         }
     }
@@ -72,6 +73,7 @@ public class UnityWebRequestTask : BaseDownload<UnityWebRequest, int>, IAwaitabl
             if (uwr.isDone)
             {
                 actionByOnceEnd?.Invoke(uwr, taskNumber);
+                completionSource.TrySetResult(uwr.downloadHandler.data);
                 uwr.Dispose();
             }
         });

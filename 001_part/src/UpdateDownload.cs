@@ -64,7 +64,7 @@ public class UpdateDownload : MonoBehaviour
         downloadController.Init();
 
         // 版本对比
-        string versionDataPath = AppDomain.CurrentDomain.BaseDirectory + "\\PablosMuseum_Data\\versionData.json";
+        string versionDataPath = AppDomain.CurrentDomain.BaseDirectory + "\\TallaRo_Data\\versionData.json";
         if (!File.Exists(versionDataPath))
         {
             downloadPanel.ShowComfirmLineForVersion();

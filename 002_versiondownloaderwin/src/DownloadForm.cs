@@ -35,7 +35,7 @@ namespace version_downloader_win {
             DirectoryInfo dir2 = new DirectoryInfo(xxx_Data);
             projectRoot = dir2.Parent.FullName + @"\";
 
-            String url = @"https://downloads.example/Version-Windows/" + downloadFileName + @".zip";
+            String url = Properties.Settings.Default.DownloadUrl + downloadFileName + @".zip";
             String target = downloadFilePath + downloadFileName + @".zip";
             String tempPath = @"./" + downloadFileName + @".zip";
             downloadThread = new DownloadThread(url, target, tempPath, downloadFileName + ".zip");
@@ -106,7 +106,7 @@ namespace version_downloader_win {
         private void OnDecompressDone() {
             try {
                 Thread.Sleep(1000);
-                String path = projectRoot + "TallaRo.exe";
+                String path = Path.GetFullPath(projectRoot + "TallaRo.exe");
                 System.Diagnostics.Process.Start(path);
                 System.IO.File.Delete(downloadFilePath + downloadFileName + ".zip");
                 Environment.Exit(0);
@@ -164,6 +164,7 @@ namespace version_downloader_win {
                     myCompression.DisposeZipArchive();
                     OnDecompressDone();
                 });
+                task.Wait();
                 return task;
             }
             catch (Exception) {

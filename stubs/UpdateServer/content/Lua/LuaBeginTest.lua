@@ -1,0 +1,2 @@
+-- Run by the LuaBeginTest component.
+CS.UnityEngine.Debug.Log("LuaBeginTest runs")

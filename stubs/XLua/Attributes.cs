@@ -1,0 +1,28 @@
+// Stand-in for xLua's configuration attributes (XLua namespace). xLua's code generator reads them;
+// this stand-in binds by reflection at run time, so they only mark what they mark.
+using System;
+
+namespace XLua
+{
+    public enum GenFlag
+    {
+        No = 0,
+        GCOptimize = 1
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public class LuaCallCSharpAttribute : Attribute
+    {
+        public GenFlag Flag { get; }
+
+        public LuaCallCSharpAttribute(GenFlag flag = GenFlag.No)
+        {
+            Flag = flag;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public class CSharpCallLuaAttribute : Attribute
+    {
+    }
+}

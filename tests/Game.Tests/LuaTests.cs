@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+// G5 Lua (LuaController, LuaBeginning, LuaBeginTest, StructHelper, CallProperty) and G16 Lua event bridges.
+public class LuaTests
+{
+    // A fresh scene with a LuaController, and these Lua files in a temporary StreamingAssets/Lua.
+    static LuaController Scene(params (string name, string code)[] files)
+    {
+        Player.Reset();
+        Application.SetDataPath(Path.Combine(Path.GetTempPath(), "LuaTests" + Guid.NewGuid().ToString("N")));
+        foreach (var (name, code) in files)
+        {
+            string path = Path.Combine(Application.streamingAssetsPath, "Lua", name + ".lua");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, code);
+        }
+        return new GameObject("LuaController").AddComponent<LuaController>();
+    }
+
+    static GameController Game()
+    {
+        var game = new GameObject("GameController").AddComponent<GameController>();
+        game.enabled = false; // its Start shows the download panel, which these tests do not use
+        return game;
+    }
+
+    [Fact]
+    public void LuaBeginningRunsItsFunctionOnceTheUpdateIsChecked()
+    {
+        LuaController lua = Scene(("Scene/Begin", @"frames = 0
+function Begin()
+    local go = CS.UnityEngine.GameObject('FromLua')
+    go:AddComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Update, function() frames = frames + 1 end)
+end"));
+        lua.Init();
+        GameController game = Game();
+        var beginning = new GameObject("LuaBeginning").AddComponent<LuaBeginning>();
+        beginning.luaFileName = "Scene/Begin";
+        beginning.luaFunctionName = "Begin";
+        for (int i = 0; i < 3; i++) Player.Frame();
+        Assert.Null(GameObject.Find("FromLua"));
+
+        game.checkedForUpdate = true;
+        Assert.True(Player.RunUntil(() => lua.Global.Get<int>("frames") >= 2, 5));
+        Assert.NotNull(GameObject.Find("FromLua"));
+    }
+
+    [Fact]
+    public void CodeTablesAndNetworkHandlersComeFromLua()
+    {
+        LuaController lua = Scene(
+            ("CodeCollections", "OperationCode = {Chat = 5}\nEventCode = {Chat = 200}\nParameterCode = {Text = 1}\nReturnCode = {Ok = 0, Fail = -1}"),
+            ("Controller/EventController", "function EventResponseInLua(e) lastEvent = e.EventCode .. ':' .. e.Parameters[1] end"),
+            ("Controller/RequestController", "function OperationResponseInLua(r) lastOperation = r.OperationCode end"));
+        GameController game = Game();
+        game.netData = ScriptableObject.CreateInstance<NetData>();
+        game.netData.isPhotonServer = true;
+        game.netData.serverIpAddress = "127.0.0.1";
+        game.netData.appName = "LuaTests";
+        lua.Init();
+        lua.DoLuaFile("CodeCollections");
+        game.InitCodeCollections();
+        Assert.Equal(5, game.operationCodeDict["Chat"]);
+        Assert.Equal(200, game.eventCodeDict["Chat"]);
+        Assert.Equal(-1, game.returnCodeDict["Fail"]);
+
+        PhotonController photon = PhotonController.GetInstance();
+        photon.photonPeer.OpCustom(5, new Dictionary<byte, object>(), true);
+        Assert.True(Player.RunUntil(() => lua.Global.Get<int>("lastOperation") == 5, 5));
+        photon.OnEvent(new EventData(200, new Dictionary<byte, object> { [1] = "hi" }));
+        Assert.Equal("200:hi", lua.Global.Get<string>("lastEvent"));
+    }
+
+    [Fact]
+    public void LuaBeginTestRunsItsFileWhichCopiesStructsAndHandlesClicks()
+    {
+        Scene(("LuaBeginTest", @"local v = CS.UnityEngine.Vector3(1, 2, 3)
+local copy = CS.StructHelper.GetStruct(v)
+copy.x = 10
+print(v.x .. ' ' .. copy.x)
+local button = CS.UnityEngine.GameObject.Find('Go'):GetComponent(typeof(CS.UnityEngine.UI.Button))
+button.onClick:AddListener(function() clicks = (clicks or 0) + 1 end)"));
+        new GameObject("Go", typeof(RectTransform)).AddComponent<Button>();
+        new GameObject("LuaBeginTest").AddComponent<LuaBeginTest>();
+        Player.Frame();
+        Assert.Contains("LUA: 1 10", Debug.Lines);
+        Assert.True(Player.Click("Go"));
+        Assert.Equal(1, LuaController.GetInstance().Global.Get<int>("clicks"));
+    }
+
+    [Fact]
+    public void EveryTypeInCallPropertyListsWorksFromLua()
+    {
+        LuaController lua = Scene(("Types", "function TypeOf(name) local t = CS for part in name:gmatch('[^.]+') do t = t[part] end return typeof(t) end"));
+        lua.Init();
+        lua.DoLuaFile("Types");
+        var typeOf = lua.Global.Get<Func<string, Type>>("TypeOf");
+        foreach (Type type in CallProperty.luaCallCSharpList)
+            Assert.Equal(type, typeOf(type.FullName));
+        var get = typeof(XLua.LuaTable).GetMethod("Get");
+        foreach (Type type in CallProperty.csharpCallLuaList.FindAll(t => typeof(Delegate).IsAssignableFrom(t)))
+            Assert.IsAssignableFrom(type, get.MakeGenericMethod(type).Invoke(lua.Global, new object[] { "TypeOf" }));
+    }
+
+    [Fact]
+    public void BridgesRunLuaHandlersForTheirMessagesUntilRemoved()
+    {
+        LuaController lua = Scene(("Bridges", @"n = {}
+local function count(k) return function() n[k] = (n[k] or 0) + 1 end end
+local h = {update = count('update'), down = count('down'), trigger = count('trigger'), click = count('click'), focus = count('focus'), stopped = count('stopped')}
+function Bind(go, add)
+    go:GetComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Update, h.update, add)
+    go:GetComponent(typeof(CS.UnityMouseFuncLua)):AddOrRemoveMouseAction(CS.MouseFunc_Type.OnMouseDown, h.down, add)
+    go:GetComponent(typeof(CS.UnityCollisionTriggerFuncLua)):AddOrRemoveTriggerAction(CS.CollisionTriggerFunc_Type.OnTriggerEnter, h.trigger, add)
+    go:GetComponent(typeof(CS.UnityEventTriggerFuncLua)):AddOrRemoveEventTriggerActionWithPointerEventData(CS.UnityEngine.EventSystems.EventTriggerType.PointerClick, h.click, add)
+    go:GetComponent(typeof(CS.UnityOtherFuncLua)):AddOrRemoveApplicationFocusAction(h.focus, add)
+    go:GetComponent(typeof(CS.UnityParticleFuncLua)):AddOrRemoveParticleAction(CS.UnityParticleFuncLua.ParticleFunc_Type.OnParticleSystemStopped, h.stopped, add)
+end"));
+        lua.Init();
+        lua.DoLuaFile("Bridges");
+        var go = new GameObject("Bridged");
+        go.AddComponent<UnityLifeFuncLua>();
+        go.AddComponent<UnityMouseFuncLua>();
+        go.AddComponent<UnityCollisionTriggerFuncLua>();
+        var trigger = go.AddComponent<UnityEventTriggerFuncLua>();
+        go.AddComponent<UnityOtherFuncLua>();
+        go.AddComponent<UnityParticleFuncLua>();
+        var other = new GameObject("Other").AddComponent<Collider>();
+        void Play()
+        {
+            Player.Frame();
+            go.SendMessage("OnMouseDown");
+            go.SendMessage("OnTriggerEnter", other);
+            trigger.OnPointerClick(new PointerEventData(null));
+            go.SendMessage("OnApplicationFocus", true);
+            go.SendMessage("OnParticleSystemStopped");
+        }
+        var bind = lua.Global.Get<Action<GameObject, bool>>("Bind");
+        bind(go, true);
+        Play();
+        Play();
+        bind(go, false);
+        Play();
+        var counts = lua.Global.Get<Dictionary<string, int>>("n");
+        foreach (string k in new[] { "update", "down", "trigger", "click", "focus", "stopped" })
+            Assert.Equal(2, counts[k]);
+    }
+
+    [Fact]
+    public void TypesTheSwitchDoesNotListChangeNothing()
+    {
+        Player.Reset();
+        var go = new GameObject("Bridged");
+        var life = go.AddComponent<UnityLifeFuncLua>();
+        var collisions = go.AddComponent<UnityCollisionTriggerFuncLua>();
+        int calls = 0;
+        life.AddOrRemoveLifeAction((LifeFunc_Type)99, () => calls++);
+        collisions.AddOrRemoveCollisionAction(CollisionTriggerFunc_Type.OnTriggerEnter, c => calls++);
+        collisions.AddOrRemoveTriggerAction(CollisionTriggerFunc_Type.OnCollisionEnter, c => calls++);
+        Player.Frame();
+        go.SendMessage("OnTriggerEnter", null, SendMessageOptions.DontRequireReceiver);
+        go.SendMessage("OnCollisionEnter", new Collision(null));
+        Assert.Equal(0, calls);
+    }
+
+    [Fact]
+    public void LuaCallMonoRunsNamedAnimationEventsAndRejectsUnknownOnes()
+    {
+        Player.Reset();
+        var mono = new GameObject("Animated").AddComponent<LuaCallMono>();
+        int jumps = 0;
+        mono.AddOrRemoveAnimationClipEvent("Jump", () => jumps++);
+        mono.SendMessage("ExecuteAnimationEvent", "Jump");
+        Assert.Equal(1, jumps);
+        Assert.Throws<KeyNotFoundException>(() => mono.ExecuteAnimationEvent("Fall"));
+    }
+}
