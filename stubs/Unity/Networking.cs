@@ -17,7 +17,7 @@ namespace UnityEngine.Networking
         long received, length = -1;
         volatile bool finished, disposed;
 
-        public UnityWebRequest(string url) { this.url = url; }
+        UnityWebRequest(string url) { this.url = url; }
 
         public DownloadHandler downloadHandler { get; set; }
         public string error { get; private set; }
@@ -72,10 +72,10 @@ namespace UnityEngine.Networking
 
     public partial class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
-        public override bool isDone => webRequest.isDone;
-        public override float progress => webRequest.downloadProgress;
+        readonly UnityWebRequest request;
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { this.request = request; }
+        public override bool isDone => request.isDone;
+        public override float progress => request.downloadProgress;
     }
 
     public abstract partial class DownloadHandler : IDisposable
