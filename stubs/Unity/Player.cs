@@ -19,6 +19,14 @@ namespace UnityEngine
         internal static readonly List<(Object obj, float at)> pendingDestroys = new List<(Object, float)>();
         internal static bool buildingAsset;
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly MainThreadContext mainThread = new MainThreadContext();
+
+        // As in Unity, await continuations of the player's thread come back to it: posted here, run each frame.
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            internal readonly ConcurrentQueue<(SendOrPostCallback call, object state)> posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+        }
 
         public static bool QuitRequested { get; internal set; }
         // What the headless screen has shown (objects that became active, texts that changed), also printed.
@@ -63,6 +71,11 @@ namespace UnityEngine
             }
             Each("FixedUpdate", true);
             Each("Update", true);
+            while (mainThread.posted.TryDequeue(out var p))
+            {
+                try { p.call(p.state); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             foreach (Coroutine c in coroutines.ToArray()) if (!c.atEndOfFrame && c.Ready) c.Step();
             Each("LateUpdate", true);
             foreach (Coroutine c in coroutines.ToArray()) if (c.atEndOfFrame && c.Ready) c.Step();
@@ -92,6 +105,7 @@ namespace UnityEngine
 
         public static void Run()
         {
+            SynchronizationContext.SetSynchronizationContext(mainThread);
             var lines = new ConcurrentQueue<string>();
             new Thread(() =>
             {
