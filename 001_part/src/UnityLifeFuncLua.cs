@@ -52,6 +52,7 @@ public class UnityLifeFuncLua : MonoBehaviour
 
     private void OnDestroy()
     {
+        onDestory?.Invoke();
         // Clears all delegates, including onDestory, so the component stops holding Lua closures.
         onStart = null;
         onUpdate = null;

@@ -113,9 +113,10 @@ button.onClick:AddListener(function() clicks = (clicks or 0) + 1 end)"));
     {
         LuaController lua = Scene(("Bridges", @"n = {}
 local function count(k) return function() n[k] = (n[k] or 0) + 1 end end
-local h = {update = count('update'), down = count('down'), trigger = count('trigger'), click = count('click'), focus = count('focus'), stopped = count('stopped')}
+local h = {update = count('update'), down = count('down'), trigger = count('trigger'), click = count('click'), focus = count('focus'), stopped = count('stopped'), destroy = count('destroy')}
 function Bind(go, add)
     go:GetComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Update, h.update, add)
+    go:GetComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Destroy, h.destroy, add)
     go:GetComponent(typeof(CS.UnityMouseFuncLua)):AddOrRemoveMouseAction(CS.MouseFunc_Type.OnMouseDown, h.down, add)
     go:GetComponent(typeof(CS.UnityCollisionTriggerFuncLua)):AddOrRemoveTriggerAction(CS.CollisionTriggerFunc_Type.OnTriggerEnter, h.trigger, add)
     go:GetComponent(typeof(CS.UnityEventTriggerFuncLua)):AddOrRemoveEventTriggerActionWithPointerEventData(CS.UnityEngine.EventSystems.EventTriggerType.PointerClick, h.click, add)
@@ -150,6 +151,11 @@ end"));
         var counts = lua.Global.Get<Dictionary<string, int>>("n");
         foreach (string k in new[] { "update", "down", "trigger", "click", "focus", "stopped" })
             Assert.Equal(2, counts[k]);
+        Assert.False(counts.ContainsKey("destroy"));
+        bind(go, true);
+        UnityEngine.Object.Destroy(go);
+        Player.Frame();
+        Assert.Equal(1, lua.Global.Get<Dictionary<string, int>>("n")["destroy"]);
     }
 
     [Fact]
