@@ -9,9 +9,7 @@ namespace UnityEngine
 {
     public enum HumanBodyBones
     {
-        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw
+        LeftUpperLeg = 1, RightUpperLeg = 2, LeftFoot = 5, RightFoot = 6
     }
 
     public partial class Avatar : Object

@@ -61,7 +61,11 @@ namespace UnityEngine
             return bundle;
         }
 
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(LoadFromFile(path));
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path)
+        {
+            LoadFromFile(path);
+            return new AssetBundleCreateRequest();
+        }
 
         public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
@@ -110,10 +114,7 @@ namespace UnityEngine
     public partial class AssetBundleCreateRequest : AsyncOperation
     {
         readonly int frame = Time.frameCount;
-        internal AssetBundleCreateRequest(AssetBundle bundle) { assetBundle = bundle; }
-        public AssetBundle assetBundle { get; }
         public override bool isDone => Time.frameCount > frame;
-        public override float progress => isDone ? 1f : 0f;
     }
 
     public partial class AssetBundleRequest : AsyncOperation
@@ -122,7 +123,6 @@ namespace UnityEngine
         internal AssetBundleRequest(Object asset) { this.asset = asset; }
         public Object asset { get; }
         public override bool isDone => Time.frameCount > frame;
-        public override float progress => isDone ? 1f : 0f;
     }
 
     static class AssetFormat

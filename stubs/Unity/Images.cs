@@ -139,7 +139,7 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
 
         public RenderTexture(int width, int height, int depth) => Resize(width, height);
-        public bool Create() => true;
+        public void Create() { }
         public void Release() => Resize(width, height);
     }
 

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
 
-    public enum KeyCode { None = 0, Tab = 9 }
+    public enum KeyCode { Tab = 9 }
 
     public partial struct Touch
     {

@@ -75,7 +75,6 @@ namespace UnityEngine.Networking
         readonly UnityWebRequest request;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { this.request = request; }
         public override bool isDone => request.isDone;
-        public override float progress => request.downloadProgress;
     }
 
     public abstract partial class DownloadHandler : IDisposable

@@ -231,27 +231,12 @@ namespace UnityEngine
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
     public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
+    public sealed partial class WaitForSecondsRealtime : YieldInstruction { }
 
     // Something that finishes later (a scene or bundle load, a web request); coroutines wait until isDone.
     public partial class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone => false;
-        public virtual float progress => 0f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 
     public sealed partial class Coroutine : YieldInstruction

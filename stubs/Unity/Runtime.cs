@@ -12,22 +12,18 @@ namespace UnityEngine
     {
         static Stopwatch clock = Stopwatch.StartNew();
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
         internal static void Tick()
         {
-            float now = realtimeSinceStartup;
-            deltaTime = frameCount == 0 ? 1f / 60f : now - time;
-            time = now;
+            time = (float)clock.Elapsed.TotalSeconds;
             frameCount++;
         }
 
         internal static void Restart()
         {
             clock = Stopwatch.StartNew();
-            time = deltaTime = 0;
+            time = 0;
             frameCount = 0;
         }
     }
@@ -75,23 +71,19 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public partial class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed partial class RangeAttribute : Attribute
     {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class CreateAssetMenuAttribute : Attribute
     {
-        public string fileName { get; set; }
         public string menuName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -108,31 +100,12 @@ namespace UnityEngine
 
     public partial class Collider2D : Behaviour { }
 
-    // What the engine passes to OnCollision* messages (3D): the other object's collider.
-    public partial class Collision
-    {
-        public Collision(Collider collider) { this.collider = collider; }
-        public Collider collider { get; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-    }
+    // What the engine passes to the collision messages; the game only hands them on.
+    public partial class Collision { }
 
-    public partial class Collision2D
-    {
-        public Collision2D(Collider2D collider) { this.collider = collider; }
-        public Collider2D collider { get; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-    }
+    public partial class Collision2D { }
 
-    public partial class ControllerColliderHit
-    {
-        public ControllerColliderHit(Collider collider, Vector3 point) { this.collider = collider; this.point = point; }
-        public Collider collider { get; }
-        public Vector3 point { get; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-    }
+    public partial class ControllerColliderHit { }
 
     // Audio data; the game only holds a reference to one.
     public sealed partial class AudioClip : Object { }

@@ -48,7 +48,6 @@ namespace UnityEngine.SceneManagement
         {
             readonly int frame = Time.frameCount;
             public override bool isDone => Time.frameCount > frame;
-            public override float progress => isDone ? 1f : 0.9f;
         }
     }
 }

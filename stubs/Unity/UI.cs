@@ -89,41 +89,27 @@ namespace UnityEngine.EventSystems
         BeginDrag = 13, EndDrag = 14, Submit = 15, Cancel = 16
     }
 
-    // Each event method calls the entries of triggers that have its type.
+    // The engine calls these event methods; the game's subclass overrides them all (the EventSystem here
+    // calls OnSelect and OnDeselect).
     public partial class EventTrigger : MonoBehaviour
     {
-        public partial class TriggerEvent : Events.UnityEvent<BaseEventData> { }
-
-        public partial class Entry
-        {
-            public EventTriggerType eventID = EventTriggerType.PointerClick;
-            public TriggerEvent callback = new TriggerEvent();
-        }
-
-        public List<Entry> triggers { get; set; } = new List<Entry>();
-
-        void Execute(EventTriggerType id, BaseEventData data)
-        {
-            foreach (Entry e in triggers.ToArray()) if (e.eventID == id) e.callback?.Invoke(data);
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
-        public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
-        public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
-        public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Execute(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
-        public virtual void OnUpdateSelected(BaseEventData eventData) => Execute(EventTriggerType.UpdateSelected, eventData);
-        public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
-        public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);
-        public virtual void OnMove(AxisEventData eventData) => Execute(EventTriggerType.Move, eventData);
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => Execute(EventTriggerType.InitializePotentialDrag, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Execute(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Execute(EventTriggerType.Cancel, eventData);
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnPointerDown(PointerEventData eventData) { }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
+        public virtual void OnPointerClick(PointerEventData eventData) { }
+        public virtual void OnDrag(PointerEventData eventData) { }
+        public virtual void OnDrop(PointerEventData eventData) { }
+        public virtual void OnScroll(PointerEventData eventData) { }
+        public virtual void OnUpdateSelected(BaseEventData eventData) { }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
+        public virtual void OnMove(AxisEventData eventData) { }
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { }
+        public virtual void OnBeginDrag(PointerEventData eventData) { }
+        public virtual void OnEndDrag(PointerEventData eventData) { }
+        public virtual void OnSubmit(BaseEventData eventData) { }
+        public virtual void OnCancel(BaseEventData eventData) { }
     }
 }
 
@@ -189,7 +175,6 @@ namespace UnityEngine.UI
     {
         public partial class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
         }
@@ -216,7 +201,6 @@ namespace UnityEngine.UI
     public partial class InputField : Selectable
     {
         public Graphic placeholder { get; set; }
-        public string text { get; set; } = "";
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -226,7 +210,7 @@ namespace UnityEngine.UI
 namespace UnityEngine.Pool
 {
     // A real pool: Get reuses a released item or creates one; Release keeps up to maxSize items.
-    public partial class ObjectPool<T> : IDisposable where T : class
+    public partial class ObjectPool<T> where T : class
     {
         readonly Stack<T> items;
         readonly Func<T> create;
@@ -265,13 +249,5 @@ namespace UnityEngine.Pool
             if (items.Count < maxSize) items.Push(element);
             else onDestroy?.Invoke(element);
         }
-
-        public void Clear()
-        {
-            foreach (T item in items) onDestroy?.Invoke(item);
-            items.Clear();
-        }
-
-        public void Dispose() => Clear();
     }
 }

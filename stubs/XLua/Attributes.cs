@@ -6,19 +6,13 @@ namespace XLua
 {
     public enum GenFlag
     {
-        No = 0,
-        GCOptimize = 1
+        No = 0
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public class LuaCallCSharpAttribute : Attribute
     {
-        public GenFlag Flag { get; }
-
-        public LuaCallCSharpAttribute(GenFlag flag = GenFlag.No)
-        {
-            Flag = flag;
-        }
+        public LuaCallCSharpAttribute(GenFlag flag = GenFlag.No) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]

@@ -41,13 +41,11 @@ namespace XLua
             Global = new LuaTable(script.Globals);
         }
 
-        public object[] DoString(string chunk, string chunkName = "chunk", LuaTable env = null)
+        public void DoString(string chunk)
         {
             if (script == null)
                 throw new ObjectDisposedException("LuaEnv");
-            DynValue result = script.DoString(chunk, env?.table, chunkName);
-            DynValue[] values = result.Type == DataType.Tuple ? result.Tuple : new[] { result };
-            return Array.ConvertAll(values, v => LuaInterop.ToClr(v, typeof(object)));
+            script.DoString(chunk);
         }
 
         public void AddLoader(CustomLoader loader)

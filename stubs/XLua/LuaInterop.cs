@@ -81,17 +81,12 @@ namespace XLua
         }
 
         /// <summary>
-        /// A Lua function given for this delegate type becomes such a delegate, and a delegate of this
-        /// type read by Lua becomes a function that invokes it.
+        /// A Lua function given for this delegate type becomes such a delegate.
         /// </summary>
         private static void Bridge(Type delegateType)
         {
-            ParameterInfo[] parameters = delegateType.GetMethod("Invoke").GetParameters();
             Script.GlobalOptions.CustomConverters.SetScriptToClrCustomConversion(DataType.Function, delegateType,
                 v => ToDelegate(v.Function, delegateType));
-            Script.GlobalOptions.CustomConverters.SetClrToScriptCustomConversion(delegateType, (script, obj) =>
-                DynValue.NewCallback((ctx, args) => DynValue.FromObject(ctx.GetScript(), ((Delegate)obj).DynamicInvoke(
-                    parameters.Select((p, i) => ToClr(args.RawGet(i, true) ?? DynValue.Nil, p.ParameterType)).ToArray()))));
         }
 
         public static object CallFunction(Closure function, object[] args, Type returnType)

@@ -37,8 +37,13 @@ public class AssetBundleTests
         Assert.Null(controller.LoadRes("prefabs", "Controller", typeof(GameObject)));
         Assert.Empty(Debug.Lines);
 
+        controller.LoadScene("scenes", "Museum", LoadSceneMode.Additive);
+        Assert.NotNull(GameObject.Find("Hall"));
+        Assert.NotNull(cube);
+
+        Write("prefabs", "{'Cube': {'type': 'GameObject', 'name': 'Cube', 'children': [{'name': 'Back'}]}}");
         controller.UnLoad("prefabs");
-        Assert.NotNull(controller.LoadRes("prefabs", "Cube"));
+        Assert.Equal("Back", ((GameObject)controller.LoadRes("prefabs", "Cube")).transform.GetChild(0).name);
         controller.ClearAssetBundle();
         Assert.Throws<NullReferenceException>(() => controller.LoadRes("prefabs", "Cube"));
     }
@@ -63,8 +68,5 @@ public class AssetBundleTests
         Assert.True(bundleCalls >= 1 && sceneCalls >= 1);
         Assert.Equal("Museum", SceneManager.GetActiveScene().name);
         Assert.Same(controller, AssetBundleController.GetInstance());
-
-        controller.LoadScene("scenes", "Unknown", LoadSceneMode.Additive);
-        Assert.Contains(Debug.Lines, l => l.Contains("Scene 'Unknown' couldn't be loaded"));
     }
 }

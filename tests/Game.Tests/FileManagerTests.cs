@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using UnityEngine;
 using Xunit;
@@ -64,6 +65,7 @@ public class FileManagerTests
         Assert.Equal(pixels, image.sprite.texture.GetPixels());
         Assert.Null(FileManager.ReturnTexture2DFromPath(""));
         Assert.Null(FileManager.ReturnSpriteFromPath(null));
+        Assert.Equal(pixels, FileManager.ReturnSpriteFromPath(file).texture.GetPixels());
         Assert.Equal(pixels, FileManager.ReturnTexture2DFromByte(FileManager.ReturnByteFromSprite(image.sprite)).GetPixels());
         Assert.Equal(pixels, FileManager.ReturnSpriteFromByte(FileManager.Texture2DToStream(texture).ToArray()).texture.GetPixels());
         Assert.Equal(pixels, FileManager.ConvertToRGB(texture, TextureFormat.RGB24).GetPixels());
@@ -80,7 +82,7 @@ public class FileManagerTests
         Assert.Throws<InvalidOperationException>(() => FileManager.RenderTextureToTexture2D(render, false, true).GetPixels());
     }
 
-    // Answers this thread's dialogs: the file name and Open (or Cancel), then OK on the message box.
+    // Answers this thread's dialogs: the file name and Open (or Cancel), then OK on the message box (its text kept in shown).
     static System.Windows.Forms.Timer Answer(string path, List<string> shown)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -89,7 +91,8 @@ public class FileManagerTests
             foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
             {
                 var controls = form.Controls.Cast<Control>().ToList();
-                if (form.GetType().Name == "MessageBoxForm") shown.Add(form.Text + "|" + string.Join("|", controls.Select(c => c.Text)));
+                if (form.GetType().Name == "MessageBoxForm") // Mono's message box keeps its text in this field
+                    shown.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
                 var name = controls.OfType<System.Windows.Forms.ComboBox>().FirstOrDefault(c => c.Text == "");
                 if (name != null && path != null) name.Text = path;
                 controls.OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text == (path == null ? "Cancel" : "Open") || b.Text == "OK")?.PerformClick();
@@ -111,7 +114,7 @@ public class FileManagerTests
         var shown = new List<string>();
         using (Answer(file, shown))
             Assert.Equal(new byte[] { 7, 8, 9 }, FileManager.OpenExistFile(out string path, "All|*.*"));
-        Assert.Single(shown);
+        Assert.Equal(file, Assert.Single(shown));
         using (Answer(null, shown))
             Assert.Null(FileManager.OpenExistFile(out string none, "All|*.*"));
     }

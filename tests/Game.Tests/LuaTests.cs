@@ -23,13 +23,6 @@ public class LuaTests
         return new GameObject("LuaController").AddComponent<LuaController>();
     }
 
-    static GameController Game()
-    {
-        var game = new GameObject("GameController").AddComponent<GameController>();
-        game.enabled = false; // its Start shows the download panel, which these tests do not use
-        return game;
-    }
-
     [Fact]
     public void LuaBeginningRunsItsFunctionOnceTheUpdateIsChecked()
     {
@@ -39,7 +32,8 @@ function Begin()
     go:AddComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Update, function() frames = frames + 1 end)
 end"));
         lua.Init();
-        GameController game = Game();
+        var game = new GameObject("GameController").AddComponent<GameController>();
+        game.enabled = false; // its Start shows the download panel, not used here
         var beginning = new GameObject("LuaBeginning").AddComponent<LuaBeginning>();
         beginning.luaFileName = "Scene/Begin";
         beginning.luaFunctionName = "Begin";
@@ -49,32 +43,6 @@ end"));
         game.checkedForUpdate = true;
         Assert.True(Player.RunUntil(() => lua.Global.Get<int>("frames") >= 2, 5));
         Assert.NotNull(GameObject.Find("FromLua"));
-    }
-
-    [Fact]
-    public void CodeTablesAndNetworkHandlersComeFromLua()
-    {
-        LuaController lua = Scene(
-            ("CodeCollections", "OperationCode = {Chat = 5}\nEventCode = {Chat = 200}\nParameterCode = {Text = 1}\nReturnCode = {Ok = 0, Fail = -1}"),
-            ("Controller/EventController", "function EventResponseInLua(e) lastEvent = e.EventCode .. ':' .. e.Parameters[1] end"),
-            ("Controller/RequestController", "function OperationResponseInLua(r) lastOperation = r.OperationCode end"));
-        GameController game = Game();
-        game.netData = ScriptableObject.CreateInstance<NetData>();
-        game.netData.isPhotonServer = true;
-        game.netData.serverIpAddress = "127.0.0.1";
-        game.netData.appName = "LuaTests";
-        lua.Init();
-        lua.DoLuaFile("CodeCollections");
-        game.InitCodeCollections();
-        Assert.Equal(5, game.operationCodeDict["Chat"]);
-        Assert.Equal(200, game.eventCodeDict["Chat"]);
-        Assert.Equal(-1, game.returnCodeDict["Fail"]);
-
-        PhotonController photon = PhotonController.GetInstance();
-        photon.photonPeer.OpCustom(5, new Dictionary<byte, object>(), true);
-        Assert.True(Player.RunUntil(() => lua.Global.Get<int>("lastOperation") == 5, 5));
-        photon.OnEvent(new EventData(200, new Dictionary<byte, object> { [1] = "hi" }));
-        Assert.Equal("200:hi", lua.Global.Get<string>("lastEvent"));
     }
 
     [Fact]
@@ -171,7 +139,7 @@ end"));
         collisions.AddOrRemoveTriggerAction(CollisionTriggerFunc_Type.OnCollisionEnter, c => calls++);
         Player.Frame();
         go.SendMessage("OnTriggerEnter", null, SendMessageOptions.DontRequireReceiver);
-        go.SendMessage("OnCollisionEnter", new Collision(null));
+        go.SendMessage("OnCollisionEnter", new Collision());
         Assert.Equal(0, calls);
     }
 

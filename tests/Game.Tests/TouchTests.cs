@@ -67,7 +67,7 @@ public class TouchTests
     [Fact]
     public void RaycastHelper1ReportsTapLongPressAndRelease()
     {
-        Scene("CanTrigger");
+        var cube = Scene("CanTrigger");
         var helper = new GameObject("Helper").AddComponent<iOSRaycastHelper_1>();
         helper.mainCamera = Camera.main;
         helper.raycastLayer = ~0;
@@ -83,6 +83,12 @@ public class TouchTests
         Touch(Centre, TouchPhase.Ended);
         Assert.Single(Debug.Lines, l => l.StartsWith("[LongPress]"));
         Assert.Single(Debug.Lines, l => l.StartsWith("[ReleaseAfterLongPress] Hit: Cube"));
+        cube.tag = "Other";                                                                  // not CanTrigger: no release
+        Touch(Centre, TouchPhase.Began);
+        Touch(Centre, TouchPhase.Stationary, 0);
+        Assert.True(Player.RunUntil(() => Debug.Lines.Contains("[LongPress] Hit: Cube, Tag: Other"), 2f));
+        Touch(Centre, TouchPhase.Ended);
+        Assert.Single(Debug.Lines, l => l.StartsWith("[ReleaseAfterLongPress]"));
 
         new GameObject("EventSystem").AddComponent<EventSystem>();
         UiImage("Panel", Centre);

@@ -134,14 +134,16 @@ public class UnityCoreTests
     {
         Player.Reset();
         var game = new GameObject("GameController").AddComponent<GameController>();
-        ThreadPool.GetAvailableThreads(out int idle, out _);
+        // The service task carries this test's context: the value shows on its thread while the task runs.
+        bool running = false;
+        var probe = new AsyncLocal<string>(change => { if (change.ThreadContextChanged) running = change.CurrentValue != null; });
+        probe.Value = "service";
         game.OnThreadCallService();
-        Assert.True(SpinWait.SpinUntil(() => game.isAlive, 5000));
+        probe.Value = null;
+        Assert.True(SpinWait.SpinUntil(() => game.isAlive && running, 5000));
         Thread.Sleep(200);
-        ThreadPool.GetAvailableThreads(out int busy, out _);
-        Assert.True(game.isAlive);
-        Assert.True(busy < idle);
+        Assert.True(running);
         game.isAlive = false;
-        Assert.True(SpinWait.SpinUntil(() => { ThreadPool.GetAvailableThreads(out int now, out _); return now >= idle; }, 2000));
+        Assert.True(SpinWait.SpinUntil(() => !running, 2000));
     }
 }

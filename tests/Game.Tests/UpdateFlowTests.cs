@@ -95,13 +95,12 @@ public class UpdateFlowTests : IDisposable
     static string Local(string key) => Path.Combine(Application.streamingAssetsPath, key);
 
     // The example's start scene.
-    static void StartScene()
+    static void StartScene() => Program.StartScene();
+
+    // Both files whole and equal (false while one is still being written).
+    static bool Same(string a, string b)
     {
-        new GameObject("Canvas").AddComponent<Canvas>();
-        new GameObject("EntranceOfGame").AddComponent<EntranceOfGame>();
-        var beginning = new GameObject("LuaBeginning").AddComponent<LuaBeginning>();
-        beginning.luaFileName = "Main";
-        beginning.luaFunctionName = "Begin";
+        try { return File.ReadAllBytes(a).SequenceEqual(File.ReadAllBytes(b)); } catch (IOException) { return false; }
     }
 
     static void Shown(string name) => Assert.True(Player.RunUntil(() => GameObject.Find(name) != null), name);
@@ -122,14 +121,15 @@ public class UpdateFlowTests : IDisposable
     public void FirstStartDownloadsEveryListedAssetOneAtATimeAfterYes()
     {
         Dictionary<string, string> listed = Read(Path.Combine(server, "assetDatas.bin"));
-        string count = " / " + (listed.Count - 1);
+        int count = listed.Count - 1;
         StartScene();
         Shown("ComfirmLine");
-        Assert.Contains("CurrentText: 1" + count, Player.Screen);
+        Assert.Contains("CurrentText: 1 / " + count, Player.Screen);
         Player.Click("Yes");
-        Assert.True(Player.RunUntil(() => GameController.GetInstance().checkedForUpdate && File.Exists(Local("assetDatas.bin"))));
+        Assert.True(Player.RunUntil(() => GameController.GetInstance().checkedForUpdate && Same(Path.Combine(server, "assetDatas.bin"), Local("assetDatas.bin"))));
         Assert.Contains(Player.Screen, line => line.StartsWith("DownloadProgressText: LOADING ") && line.EndsWith("%"));
-        Assert.Contains("CurrentText: " + (listed.Count - 1) + count, Player.Screen);
+        // One at a time: the counter steps 1 / N, 2 / N, ... N / N and never goes back.
+        Assert.Equal(Enumerable.Range(1, count).Select(k => "CurrentText: " + k + " / " + count), Player.Screen.Where(line => line.StartsWith("CurrentText: ")));
         foreach (string key in listed.Keys.Where(k => k != "UploadDate"))
             Assert.Equal(File.ReadAllBytes(Path.Combine(server, key)), File.ReadAllBytes(Local(key)));
     }
