@@ -335,6 +335,7 @@ public class NetController : SingletonMonobehaviour<NetController> {
                 }
                 else if(isClosing){
                     socket.Close();
+                    isConnectionError = true;
                 }
             }
         }

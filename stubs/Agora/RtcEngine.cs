@@ -57,7 +57,6 @@ namespace Agora.Rtc
         public ChannelMediaOptions Options;
         /// <summary>True for the engine's JoinChannel connection, false for a JoinChannelEx one.</summary>
         public bool Main;
-        public VideoEncoderConfiguration VideoEncoderConfiguration;
     }
 
     public class IRtcEngineEx
@@ -67,7 +66,6 @@ namespace Agora.Rtc
         public RtcEngineContext Context { get; private set; }
         public bool Disposed { get; private set; }
         public IRtcEngineEventHandler EventHandler { get; private set; }
-        public bool SoundPositionIndication { get; private set; }
         public int VolumeIndicationInterval { get; private set; }
         public CLIENT_ROLE_TYPE ClientRole { get; private set; }
         public bool LocalVideoEnabled { get; private set; } = true;
@@ -156,7 +154,7 @@ namespace Agora.Rtc
             return Ready ? audioDeviceManager : null;
         }
 
-        public int EnableSoundPositionIndication(bool enabled) => Set(() => SoundPositionIndication = enabled);
+        public int EnableSoundPositionIndication(bool enabled) => Set(() => { });
         public int EnableAudioVolumeIndication(int interval, int smooth, bool reportVad) => Set(() => VolumeIndicationInterval = interval);
         public int SetClientRole(CLIENT_ROLE_TYPE role) => Set(() => ClientRole = role);
         public int EnableLocalVideo(bool enabled) => Set(() => LocalVideoEnabled = enabled);
@@ -240,12 +238,12 @@ namespace Agora.Rtc
 
         public int SetVideoEncoderConfigurationEx(VideoEncoderConfiguration config, RtcConnection connection)
         {
-            ChannelMember member = RtcEngine.Members.FirstOrDefault(m => m.Engine == this && m.Connection.channelId == connection.channelId && m.Connection.localUid == connection.localUid);
-            if (member == null)
+            // The encoding is not modelled; the connection must be one of this engine's.
+            if (!RtcEngine.Members.Any(m => m.Engine == this && m.Connection.channelId == connection.channelId && m.Connection.localUid == connection.localUid))
             {
                 return Ready ? ERR_INVALID_ARGUMENT : ERR_NOT_INITIALIZED;
             }
-            return Set(() => member.VideoEncoderConfiguration = config);
+            return 0;
         }
 
         public ScreenCaptureSourceInfo[] GetScreenCaptureSources(SIZE thumbSize, SIZE iconSize, bool includeScreen)

@@ -20,18 +20,10 @@ namespace Agora.Rtc
     public class RtcEngineContext
     {
         public string appId;
-        public ulong context;
-        public CHANNEL_PROFILE_TYPE channelProfile;
-        public AUDIO_SCENARIO_TYPE audioScenario;
-        public AREA_CODE areaCode;
 
         public RtcEngineContext(string appId, ulong context, CHANNEL_PROFILE_TYPE channelProfile, AUDIO_SCENARIO_TYPE audioScenario, AREA_CODE areaCode)
         {
             this.appId = appId;
-            this.context = context;
-            this.channelProfile = channelProfile;
-            this.audioScenario = audioScenario;
-            this.areaCode = areaCode;
         }
     }
 
@@ -53,12 +45,9 @@ namespace Agora.Rtc
     {
         T value;
 
-        public bool HasValue { get; private set; }
-
         public void SetValue(T value)
         {
             this.value = value;
-            HasValue = true;
         }
 
         public T GetValue()

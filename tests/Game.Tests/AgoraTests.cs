@@ -51,7 +51,7 @@ public class AgoraTests
         Assert.Equal(1, LuaController.GetInstance().Global.Get<int>("joined"));
         ChannelMember me = RtcEngine.Members.Single(m => m.Engine == engine);
         Assert.Equal(100007u, me.Connection.localUid);
-        Assert.Equal(CLIENT_ROLE_TYPE.CLIENT_ROLE_BROADCASTER, me.Options.clientRoleType.GetValue());
+        Assert.Equal((CLIENT_ROLE_TYPE.CLIENT_ROLE_BROADCASTER, CLIENT_ROLE_TYPE.CLIENT_ROLE_BROADCASTER), (me.Options.clientRoleType.GetValue(), engine.ClientRole));
         Assert.False(engine.LocalAudioEnabled || engine.LocalVideoEnabled);
         Assert.True(engine.AllRemoteAudioMuted && engine.AllRemoteVideoMuted);
 
@@ -77,9 +77,9 @@ public class AgoraTests
         Assert.Equal(new[] { (8, 100), (100007, 75) }, heard);
         agora.MuteLocalAudioStream(true);
         agora.MuteAllRemoteAudioStreams(false);
-        agora.MuteRemoteVideoStream(8, false);
         agora.MuteAllRemoteVideoStreams(false);
-        Assert.True(engine.LocalAudioMuted);
+        agora.MuteRemoteVideoStream(8, true);
+        Assert.True(engine.LocalAudioMuted && engine.RemoteVideoMuted[8]);
         Assert.False(engine.AllRemoteAudioMuted || engine.AllRemoteVideoMuted);
 
         RtcEngine.PlaybackDevices.Add(new DeviceInfo { deviceName = "Speakers", deviceId = "p1" });
@@ -138,6 +138,7 @@ public class AgoraTests
         Assert.True(engine.LoopbackRecording);
         Transform view = FindChildGameObject.FindChildRecursively(agora.screen2D, "1000007");
         Assert.Equal(new Vector2(160, 90), ((RectTransform)view).sizeDelta);
+        Assert.True(view.GetComponent<RawImage>());
         VideoSurface surface = view.GetComponent<VideoSurface>();
         Assert.Equal((0u, "share", VIDEO_SOURCE_TYPE.VIDEO_SOURCE_SCREEN_PRIMARY), (surface.Uid, surface.ChannelId, surface.SourceType));
         Assert.Equal(new[] { 1000007 }, made);
@@ -147,6 +148,7 @@ public class AgoraTests
         remote.JoinChannelEx("", new RtcConnection("share", 2000001), new ChannelMediaOptions());
         remote.JoinChannelEx("", new RtcConnection("share", 2000002), new ChannelMediaOptions());
         Assert.Equal(new[] { 1000007, 2000001 }, agora.currentScreenShareUIdList);
+        Assert.Equal(new[] { 1000007, 2000001 }, made);
         Assert.Equal(0, engine.UserPlaybackSignalVolume[2000001]);
         agora.OnSettingValueChange("StreamingVolume", 0);
         Assert.Equal(0, engine.UserPlaybackSignalVolume[100007]);

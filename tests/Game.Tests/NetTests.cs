@@ -43,6 +43,13 @@ public class NetTests
 
     static T Lua<T>(string name) => LuaController.GetInstance().Global.Get<T>(name);
 
+    static CommonRequest Request(string codeName)
+    {
+        var request = new CommonRequest { operationCodeName = codeName };
+        request.MyAwake();
+        return request;
+    }
+
     static byte[] Frame(string name, byte[] body)
     {
         byte[] all = MessageTranslator.EncodeName(name).Concat(body).ToArray();
@@ -85,9 +92,7 @@ public class NetTests
             // The first ping goes out at once; its answer sets lastPongTime and never reaches Lua.
             Assert.True(Player.RunUntil(() => net.lastPongTime >= start, 5));
 
-            var chat = new CommonRequest { operationCodeName = "OpCode_Chat" };
-            chat.MyAwake();
-            chat.DefaultRequest(Text("hello"));
+            Request("OpCode_Chat").DefaultRequest(Text("hello"));
             Assert.True(Player.RunUntil(() => Lua<int>("Answers") == 1, 5));
             Assert.Equal("hello", Lua<OperationResponse>("LastAnswer").Parameters[4]);
 
@@ -124,16 +129,15 @@ public class NetTests
             Assert.Equal("Ping_VirtualMuseum", ping.Parameters[1]);
 
             // Twelve frames and part of a thirteenth, larger than the read buffer, in one write, the rest
-            // later; ten are dispatched a frame.
-            byte[] all = Enumerable.Range(20, 12).SelectMany(code => Event((byte)code)).Concat(Event(32, new string('y', 3000))).ToArray();
+            // later; once all twelve are queued (only the part is left unread), one frame dispatches ten.
+            byte[] big = Event(32, new string('y', 3000));
+            byte[] all = Enumerable.Range(20, 12).SelectMany(code => Event((byte)code)).Concat(big).ToArray();
             stream.Write(all, 0, all.Length - 5);
-            Thread.Sleep(300);
+            Assert.True(SpinWait.SpinUntil(() => net.readBuff.Length == big.Length - 5, 5000));
             Player.Frame();
             Assert.Equal(10, Lua<int>("Events"));
             stream.Write(all, all.Length - 5, 5);
-            Thread.Sleep(300);
-            Player.Frame();
-            Assert.Equal(13, Lua<int>("Events"));
+            Assert.True(Player.RunUntil(() => Lua<int>("Events") == 13, 5));
             Assert.Equal(3000, ((string)Lua<EventData>("LastEvent").Parameters[4]).Length);
 
             float sent = net.lastPingTime;
@@ -162,8 +166,8 @@ public class NetTests
         Join(((IPEndPoint)listener.LocalEndpoint).Port, false);
         NetController net = NetController.GetInstance();
         net.isUsePing = false;
-        var chat = new CommonRequest { operationCodeName = "OpCode_Chat" };
-        chat.MyAwake();
+        CommonRequest chat = Request("OpCode_Chat");
+        Func<bool> closed = ClosedOnMainThread(net);
         using (TcpClient client = listener.AcceptTcpClient())
         {
             Assert.True(SpinWait.SpinUntil(() => !net.isConnectiing, 5000));
@@ -173,10 +177,11 @@ public class NetTests
             Assert.Throws<EndOfStreamException>((Action)(() => { while (true) got.Add(ReadRequest(client.GetStream()).Parameters[4]); }));
             Assert.Equal(50, got.Count);
             Assert.EndsWith("49", (string)got[49]);
+            Assert.True(Player.RunUntil(closed, 5));
         }
 
         net.Init();
-        Func<bool> closed = ClosedOnMainThread(net);
+        closed = ClosedOnMainThread(net);
         using (TcpClient client = listener.AcceptTcpClient())
         {
             byte[] bye = Event(9);
@@ -215,9 +220,7 @@ public class NetTests
         Assert.Equal(StatusCode.Connect, photon.currentStatus);
         var (peer, seen) = Watcher(game);
 
-        var chat = new CommonRequest { operationCodeName = "OpCode_Chat" };
-        chat.MyAwake();
-        chat.DefaultRequest(Text("hello"));
+        Request("OpCode_Chat").DefaultRequest(Text("hello"));
         Player.Frame();
         Assert.Equal("hello", Lua<OperationResponse>("LastAnswer").Parameters[4]);
         peer.Service();
@@ -228,10 +231,14 @@ public class NetTests
         Assert.Equal("hi", Lua<EventData>("LastEvent").Parameters[4]);
 
         peer.Disconnect();
-        photon.OnStatusChanged(StatusCode.Disconnect);
+        photon.photonPeer.Disconnect();
+        Player.Frame();
         Assert.Equal(StatusCode.Connect, photon.currentStatus);
-        photon.OnStatusChanged(StatusCode.TimeoutDisconnect);
-        Assert.Equal(StatusCode.TimeoutDisconnect, photon.currentStatus);
+        foreach (StatusCode timeout in new[] { StatusCode.TimeoutDisconnect, StatusCode.DisconnectByServerTimeout })
+        {
+            photon.OnStatusChanged(timeout); // the stand-in has no timeouts to report
+            Assert.Equal(timeout, photon.currentStatus);
+        }
     }
 
     [Fact]
@@ -241,11 +248,8 @@ public class NetTests
         var (peer, seen) = Watcher(game);
         Func<int, bool> seenCount = n => { peer.Service(); return seen.events.Count >= n; };
 
-        var first = new CommonRequest { operationCodeName = "OpCode_Chat" };
-        var second = new CommonRequest { operationCodeName = "OpCode_Chat" };
+        CommonRequest first = Request("OpCode_Chat"), second = Request("OpCode_Chat");
         var unknown = new CommonRequest { operationCodeName = "NoSuchCode", operationCode = 77 };
-        first.MyAwake();
-        second.MyAwake();
         unknown.MyAwake();
         Assert.Same(first, PhotonController.GetInstance().requestDict[2]);
         Assert.Same(unknown, PhotonController.GetInstance().requestDict[77]);

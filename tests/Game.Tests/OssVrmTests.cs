@@ -54,19 +54,19 @@ public class OssVrmTests
         var http = new HttpListener();
         http.Prefixes.Add(url);
         http.Start();
-        Task.Run(() =>
+        // Ends when the listener is closed (a loop that kept running would crash Mono's domain unload).
+        new Thread(() =>
         {
-            while (http.IsListening)
-                try
-                {
-                    HttpListenerContext c = http.GetContext();
-                    if (files.TryGetValue(c.Request.Url.AbsolutePath.Substring(1), out byte[] body)) c.Response.OutputStream.Write(body, 0, body.Length);
-                    else c.Response.StatusCode = 404;
-                    c.Response.Close();
-                }
-                catch (Exception) { }
-        });
+            for (HttpListenerContext c; (c = Next(http)) != null; c.Response.Close())
+                if (files.TryGetValue(c.Request.Url.AbsolutePath.Substring(1), out byte[] body)) c.Response.OutputStream.Write(body, 0, body.Length);
+                else c.Response.StatusCode = 404;
+        }) { IsBackground = true }.Start();
         return http;
+    }
+
+    static HttpListenerContext Next(HttpListener http)
+    {
+        try { return http.GetContext(); } catch (Exception) { return null; }
     }
 
     static string[] Logged() { lock (UnityEngine.Debug.Lines) return UnityEngine.Debug.Lines.ToArray(); }
@@ -87,15 +87,19 @@ public class OssVrmTests
         var done = new ManualResetEventSlim();
         EventHandler<StreamTransferProgressArgs> progress = (s, e) => (transferred, total) = (e.TransferredBytes, e.TotalBytes);
         dc.AddOrRemoveEndAction(() => { ends++; done.Set(); });
+        // As the update download does: free the slot, start the next queued object. DownloadController is not
+        // thread-safe, so the calls from the task threads and this one take turns.
         dc.AddOrRemoveOnceEndActionWithOss((o, n) =>
         {
-            // As the update download does: free the slot, start the next queued object.
-            ended.Add((o != null, n));
-            tasks.Add(dc.ossClientTaskList[n - 1]);
-            dc.connectionCount--;
-            dc.ExecuteRequest(dc.actionBySendingWithOss, dc.actionByOnceEndWithOss, true, progress);
+            lock (ended)
+            {
+                ended.Add((o != null, n));
+                tasks.Add(dc.ossClientTaskList[n - 1]);
+                dc.connectionCount--;
+                dc.ExecuteRequest(dc.actionBySendingWithOss, dc.actionByOnceEndWithOss, true, progress);
+            }
         });
-        dc.ExecuteRequest(dc.actionBySendingWithOss, dc.actionByOnceEndWithOss, true, progress);
+        lock (ended) dc.ExecuteRequest(dc.actionBySendingWithOss, dc.actionByOnceEndWithOss, true, progress);
 
         Assert.True(done.Wait(5000));
         Assert.Equal(new[] { (true, 1), (false, 2), (true, 3) }, ended);
