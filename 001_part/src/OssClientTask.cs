@@ -73,7 +73,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
             SaveFromOssObject(ossObject, savePath);
         }
         actionByOnceEnd?.Invoke(ossObject, taskNumber);
-        completionSource.TrySetResult(useSave ? File.ReadAllBytes(savePath) : new BinaryReader(ossObject.Content).ReadBytes((int)ossObject.Content.Length));
+        completionSource.TrySetResult(DownloadedBytes());
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
                 if (useSave) {
                     SaveFromOssObject(ossObject, savePath);
                 }
-                bytes = useSave ? File.ReadAllBytes(savePath) : new BinaryReader(ossObject.Content).ReadBytes((int)ossObject.Content.Length);
+                bytes = DownloadedBytes();
             } catch (OssException exception) {
                 Debug.LogError("Download failed, " + exception);
             } catch (Exception exception) {
@@ -104,6 +104,13 @@ public class OssClientTask : BaseDownload<OssObject, int>, IAwaitable<byte[]> {
                 completionSource.TrySetResult(bytes);
             }
         });
+    }
+
+    /// <summary>
+    /// The downloaded bytes: the saved file with useSave, else the object's content.
+    /// </summary>
+    private byte[] DownloadedBytes() {
+        return useSave ? File.ReadAllBytes(savePath) : new BinaryReader(ossObject.Content).ReadBytes((int)ossObject.Content.Length);
     }
 
     /// <summary>
