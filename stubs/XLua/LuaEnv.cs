@@ -28,6 +28,8 @@ namespace XLua
             RuntimeHelpers.RunClassConstructor(typeof(Script).TypeHandle);
             Console.SetOut(output);
             UserData.RegistrationPolicy = new LuaInterop.Policy();
+            Script.GlobalOptions.CustomConverters.SetScriptToClrCustomConversion(DataType.Table, typeof(System.Collections.IEnumerator),
+                v => new LuaInterop.TableEnumerator(v.Table));
         }
 
         public LuaEnv()

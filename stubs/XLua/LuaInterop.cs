@@ -1,6 +1,7 @@
 // Stand-in for xLua's C#/Lua bridge over MoonSharp's UserData: the `CS` namespace tables, calling a
 // type to construct it, generic methods with their type arguments taken from the arguments, and Lua
-// functions turned into C# delegates of any type (one delegate per function and type, so -= works).
+// functions turned into C# delegates of any type (one delegate per function and type, so -= works),
+// tables where C# takes an IEnumerator, and the public statics of a type's base classes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -135,12 +136,63 @@ namespace XLua
                         return ctx.Call(descriptor.FindMember("__new").GetValue(ctx.GetScript(), null), rest);
                     }));
 
+                // The base classes' public statics (xLua's CS.<Type> finds them too, e.g. SingletonMonobehaviour<T>.GetInstance).
+                var named = new HashSet<string>(descriptor.MemberNames);
+                for (Type baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
+                {
+                    MemberInfo[] statics = baseType.GetMembers(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
+                        .Where(m => !named.Contains(m.Name)).ToArray();
+                    foreach (MemberInfo inherited in statics)
+                    {
+                        if (inherited is MethodInfo method && !method.IsGenericMethodDefinition && !method.IsSpecialName && MethodMemberDescriptor.CheckMethodIsCompatible(method, false))
+                            descriptor.AddMember(method.Name, new MethodMemberDescriptor(method));
+                        else if (inherited is FieldInfo field)
+                            descriptor.AddMember(field.Name, new FieldMemberDescriptor(field, InteropAccessMode.Default));
+                    }
+                    named.UnionWith(statics.Select(m => m.Name));
+                }
+
                 foreach (IGrouping<string, MethodInfo> generic in type.GetMethods().Where(m => m.IsGenericMethodDefinition).GroupBy(m => m.Name))
                 {
                     if (!descriptor.HasMember(generic.Key))
                         descriptor.AddMember(generic.Key, new Member(generic.Key, generic.First().IsStatic,
                             (ctx, args) => CallGeneric(ctx.GetScript(), generic, args)));
                 }
+            }
+        }
+
+        /// <summary>
+        /// A Lua table given where C# takes an IEnumerator, as xLua's interface bridge: MoveNext and Reset
+        /// are called with the table as self, Current is read from it (also through its metatable).
+        /// </summary>
+        public class TableEnumerator : IEnumerator
+        {
+            private readonly Table table;
+
+            public TableEnumerator(Table table)
+            {
+                this.table = table;
+            }
+
+            public object Current => ToClr(Index(table, "Current"), typeof(object));
+
+            public bool MoveNext()
+            {
+                return table.OwnerScript.Call(Index(table, "MoveNext"), table).CastToBool();
+            }
+
+            public void Reset()
+            {
+                table.OwnerScript.Call(Index(table, "Reset"), table);
+            }
+
+            private static DynValue Index(Table table, string key)
+            {
+                DynValue value = table.Get(key);
+                DynValue index = table.MetaTable?.Get("__index") ?? DynValue.Nil;
+                if (!value.IsNil() || index.IsNil())
+                    return value;
+                return index.Type == DataType.Table ? Index(index.Table, key) : table.OwnerScript.Call(index, table, key);
             }
         }
 

@@ -30,19 +30,24 @@ public class LuaTests
 function Begin()
     local go = CS.UnityEngine.GameObject('FromLua')
     go:AddComponent(typeof(CS.UnityLifeFuncLua)):AddOrRemoveLifeAction(CS.LifeFunc_Type.Update, function() frames = frames + 1 end)
-end"));
+    CS.LuaController.GetInstance():DoLuaFile('Scene/Other')
+    CS.UnityEngine.GameObject.Destroy(CS.UnityEngine.GameObject.Find('Old'))
+end"), ("Scene/Other", "other = true"));
         lua.Init();
         var game = new GameObject("GameController").AddComponent<GameController>();
         game.enabled = false; // its Start shows the download panel, not used here
         var beginning = new GameObject("LuaBeginning").AddComponent<LuaBeginning>();
         beginning.luaFileName = "Scene/Begin";
         beginning.luaFunctionName = "Begin";
+        new GameObject("Old");
         for (int i = 0; i < 3; i++) Player.Frame();
         Assert.Null(GameObject.Find("FromLua"));
 
         game.checkedForUpdate = true;
         Assert.True(Player.RunUntil(() => lua.Global.Get<int>("frames") >= 2, 5));
         Assert.NotNull(GameObject.Find("FromLua"));
+        Assert.True(lua.Global.Get<bool>("other"));
+        Assert.Null(GameObject.Find("Old"));
     }
 
     [Fact]
@@ -65,7 +70,10 @@ button.onClick:AddListener(function() clicks = (clicks or 0) + 1 end)"));
     [Fact]
     public void EveryTypeInCallPropertyListsWorksFromLua()
     {
-        LuaController lua = Scene(("Types", "function TypeOf(name) local t = CS for part in name:gmatch('[^.]+') do t = t[part] end return typeof(t) end"));
+        LuaController lua = Scene(("Types", @"function TypeOf(name) local t = CS for part in name:gmatch('[^.]+') do t = t[part] end return typeof(t) end
+steps = 0
+local stepper = {MoveNext = function(self) steps = steps + 1 return steps < 3 end}
+CS.LuaController.GetInstance():StartCoroutine(setmetatable({}, {__index = stepper}))"));
         lua.Init();
         lua.DoLuaFile("Types");
         var typeOf = lua.Global.Get<Func<string, Type>>("TypeOf");
@@ -74,6 +82,8 @@ button.onClick:AddListener(function() clicks = (clicks or 0) + 1 end)"));
         var get = typeof(XLua.LuaTable).GetMethod("Get");
         foreach (Type type in CallProperty.csharpCallLuaList.FindAll(t => typeof(Delegate).IsAssignableFrom(t)))
             Assert.IsAssignableFrom(type, get.MakeGenericMethod(type).Invoke(lua.Global, new object[] { "TypeOf" }));
+        for (int frame = 1; frame <= 4; frame++, Player.Frame())
+            Assert.Equal(Math.Min(frame, 3), lua.Global.Get<int>("steps"));
     }
 
     [Fact]
