@@ -129,6 +129,7 @@ public class GameController : SingletonMonobehaviour<GameController> {
             isAlive = true;
             // The loop exits only when isAlive is set to false.
             while (isAlive) {
+                PhotonController.GetInstance()?.CallService();
                 Thread.Sleep(30);
             }
         });

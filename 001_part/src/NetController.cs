@@ -141,7 +141,8 @@ public class NetController : SingletonMonobehaviour<NetController> {
         readBuff = new ByteArray(1024);
         writeQueue = new Queue<ByteArray>();
         isConnectiing = false;
-        // Backdating both times makes the first PingUpdate send a ping at once, and keeps the pong
+        // Backdating both times makes the first PingUpdate send a ping at once (dropped if the
+        // connect has not finished; the next goes out pingInterval later), and keeps the pong
         // timeout from firing before the server replies.
         lastPingTime = Time.time - pingInterval;
         lastPongTime = Time.time - pingInterval;
@@ -276,6 +277,8 @@ public class NetController : SingletonMonobehaviour<NetController> {
     }
     public void SendOperationRequest(byte opCode, Dictionary<byte, object> data)
     {
+        if(socket == null || !socket.Connected || isClosing)
+        return;
         try{
             string protoName = "OperationRequest";
             OperationRequest operationRequest = new OperationRequest(opCode, data);

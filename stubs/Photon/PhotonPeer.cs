@@ -13,7 +13,7 @@ namespace ExitGames.Client.Photon
 
     public enum DebugLevel { ERROR }
 
-    public enum StatusCode { Connect, Disconnect, TimeoutDisconnect, DisconnectByServerTimeout }
+    public enum StatusCode { Connect = 1024, Disconnect = 1025, TimeoutDisconnect = 1040, DisconnectByServerTimeout = 1041 }
 
     public interface IPhotonPeerListener
     {

@@ -10,7 +10,7 @@ using UnityEngine;
 using Xunit;
 
 // G6 TCP connection (NetController over the game server stand-in or a raw listener), G7 Photon connection,
-// G8 requests and sync senders.
+// G8 requests and sync senders, G23 GameController.OnThreadCallService.
 public class NetTests
 {
     // The scene after the update check (bundles with NetData, Lua files), then GameController's own start-up.
@@ -193,6 +193,34 @@ public class NetTests
         listener.Stop();
     }
 
+    [Fact]
+    public void TcpRequestsWhileConnectingOrAfterCloseAreDroppedAndLaterOnesStillGoOut()
+    {
+        // A listener whose accept queue is full holds the game's connect back until room is made.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(1);
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var fillers = new[] { new TcpClient("127.0.0.1", port), new TcpClient("127.0.0.1", port) };
+        Join(port, false);
+        NetController net = NetController.GetInstance();
+        CommonRequest chat = Request("OpCode_Chat");
+        chat.DefaultRequest(Text("early"));
+        Assert.True(net.isConnectiing);
+        foreach (TcpClient filler in fillers) { listener.AcceptTcpClient().Close(); filler.Close(); }
+        using (TcpClient client = listener.AcceptTcpClient())
+        {
+            NetworkStream stream = client.GetStream();
+            stream.ReadTimeout = 5000;
+            Assert.True(SpinWait.SpinUntil(() => !net.isConnectiing, 5000));
+            chat.DefaultRequest(Text("later"));
+            Assert.Equal("later", ReadRequest(stream).Parameters[4]);
+            net.Close();
+            chat.DefaultRequest(Text("closed"));
+            Assert.Throws<EndOfStreamException>(() => ReadRequest(stream));
+        }
+        listener.Stop();
+    }
+
     class Peer : IPhotonPeerListener
     {
         public readonly List<EventData> events = new List<EventData>();
@@ -239,6 +267,25 @@ public class NetTests
             photon.OnStatusChanged(timeout); // the stand-in has no timeouts to report
             Assert.Equal(timeout, photon.currentStatus);
         }
+    }
+
+    [Fact]
+    public void ServiceThreadPassesPhotonAnswersToLuaUntilIsAliveCleared()
+    {
+        GameController game = Join(5055, true);
+        PhotonController photon = PhotonController.GetInstance();
+        CommonRequest chat = Request("OpCode_Chat");
+        chat.DefaultRequest(Text("hello"));
+        game.OnThreadCallService(); // no frame runs in this test
+        Assert.True(SpinWait.SpinUntil(() => photon.currentStatus == StatusCode.Connect, 5000));
+        Thread.Sleep(100);
+        Assert.Equal("hello", Lua<OperationResponse>("LastAnswer").Parameters[4]);
+        game.isAlive = false;
+        Thread.Sleep(100);
+        chat.DefaultRequest(Text("again"));
+        Thread.Sleep(200);
+        Assert.Equal(1, Lua<int>("Answers"));
+        photon.photonPeer.Disconnect();
     }
 
     [Fact]

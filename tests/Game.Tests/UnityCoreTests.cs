@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// G17 UI helpers, G21 LeanAudioStream, G22 HttpClientPool, G23 GameController.OnThreadCallService.
+// G17 UI helpers, G21 LeanAudioStream, G22 HttpClientPool.
 public class UnityCoreTests
 {
     static T Ui<T>(string name, Transform parent = null) where T : Component
@@ -127,23 +127,5 @@ public class UnityCoreTests
         pool.ReleaseHttpClient(second);
         pool.ReleaseHttpClient(first);
         pool.DisposePool();
-    }
-
-    [Fact]
-    public void ServiceThreadRunsUntilIsAliveCleared()
-    {
-        Player.Reset();
-        var game = new GameObject("GameController").AddComponent<GameController>();
-        // The service task carries this test's context: the value shows on its thread while the task runs.
-        bool running = false;
-        var probe = new AsyncLocal<string>(change => { if (change.ThreadContextChanged) running = change.CurrentValue != null; });
-        probe.Value = "service";
-        game.OnThreadCallService();
-        probe.Value = null;
-        Assert.True(SpinWait.SpinUntil(() => game.isAlive && running, 5000));
-        Thread.Sleep(200);
-        Assert.True(running);
-        game.isAlive = false;
-        Assert.True(SpinWait.SpinUntil(() => !running, 2000));
     }
 }

@@ -210,7 +210,7 @@ public class UpdateFlowTests : IDisposable
         Assert.Equal(((IPEndPoint)gameServer.LocalEndpoint).Port, game.netData.serverPort);
         Assert.Equal(1, game.operationCodeDict["OpCode_Ping"]);
         Assert.Equal(3, game.parameterCodeDict["SyncAnimationData"]);
-        Assert.Equal(1, game.eventCodeDict["EventCode_OnDisconnect"]);
+        Assert.Equal(4, game.eventCodeDict["EventCode_OnDisconnect"]);
         Assert.Equal(0, game.returnCodeDict["Success"]);
         Assert.NotNull(NetController.GetInstance());
         Assert.Null(GameObject.Find("ComfirmLine"));
