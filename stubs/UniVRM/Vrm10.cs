@@ -1,10 +1,16 @@
 // Stands in for UniVRM (UniVRM10, UniGLTF, VRMShaders), the VRM avatar loader, over SharpGLTF.Core.
 // Vrm10.LoadPathAsync / LoadBytesAsync read the glTF binary (a .vrm is one) and build a GameObject per node
 // with its name, local transform and place in the hierarchy, under a root that has an Animator and a
-// Vrm10Instance. glTF is right-handed: as UniVRM 1.0 does, the X axis is reversed for Unity.
-// Meshes, materials and the VRM extensions are not read. Bytes that are no glTF binary throw.
+// Vrm10Instance. glTF is right-handed: as UniVRM 1.0 does, the X axis is reversed for Unity. The
+// Animator's Avatar plays each human bone with the node that the VRM humanoid extension names
+// (VRMC_vrm for VRM 1.0, VRM for 0.x). Meshes, materials and the other extensions are not read.
+// Bytes that are no glTF binary throw.
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SharpGLTF.Schema2;
@@ -44,20 +50,39 @@ namespace UniVRM10
             ModelRoot model = ModelRoot.ParseGLB(new System.ArraySegment<byte>(bytes));
             Scene scene = model.DefaultScene ?? model.LogicalScenes.FirstOrDefault();
             var root = new GameObject(name ?? scene?.Name ?? "VRM");
+            var made = new Dictionary<int, GameObject>();
             if (scene != null)
             {
                 foreach (Node node in scene.VisualChildren)
                 {
-                    AddNode(node, root.transform);
+                    AddNode(node, root.transform, made);
                 }
             }
-            root.AddComponent<Animator>();
+            var avatar = new Avatar();
+            foreach (var (bone, node) in HumanBones(bytes))
+            {
+                if (Enum.TryParse(bone, true, out HumanBodyBones id) && made.TryGetValue(node, out GameObject go))
+                    avatar.humanBones[id] = go.name;
+            }
+            root.AddComponent<Animator>().avatar = avatar;
             return root.AddComponent<Vrm10Instance>();
         }
 
-        private static void AddNode(Node node, Transform parent)
+        // The humanoid bone map in the GLB's JSON chunk (its length at byte 12, its text from byte 20):
+        // VRM 1.0 maps each bone name to { "node" }, VRM 0.x lists { "bone", "node" }.
+        private static IEnumerable<(string bone, int node)> HumanBones(byte[] bytes)
+        {
+            JObject gltf = JObject.Parse(Encoding.UTF8.GetString(bytes, 20, BitConverter.ToInt32(bytes, 12)));
+            if (gltf.SelectToken("extensions.VRMC_vrm.humanoid.humanBones") is JObject vrm1)
+                return vrm1.Properties().Select(p => (p.Name, (int)p.Value["node"]));
+            return gltf.SelectToken("extensions.VRM.humanoid.humanBones")?.Select(b => ((string)b["bone"], (int)b["node"]))
+                ?? Enumerable.Empty<(string, int)>();
+        }
+
+        private static void AddNode(Node node, Transform parent, Dictionary<int, GameObject> made)
         {
             var go = new GameObject(node.Name ?? "node" + node.LogicalIndex);
+            made[node.LogicalIndex] = go;
             go.transform.SetParent(parent, false);
             var t = node.LocalTransform.GetDecomposed();
             go.transform.localPosition = new Vector3(-t.Translation.X, t.Translation.Y, t.Translation.Z);
@@ -65,7 +90,7 @@ namespace UniVRM10
             go.transform.localScale = new Vector3(t.Scale.X, t.Scale.Y, t.Scale.Z);
             foreach (Node child in node.VisualChildren)
             {
-                AddNode(child, go.transform);
+                AddNode(child, go.transform, made);
             }
         }
     }

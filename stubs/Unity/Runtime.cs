@@ -51,7 +51,7 @@ namespace UnityEngine
 
         public static string dataPath => data ?? (data = DefaultDataPath());
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath => Path.Combine(dataPath, "Persistent");
+        public static string persistentDataPath => Directory.CreateDirectory(Path.Combine(dataPath, "Persistent")).FullName;
 
         // The player's data folder is <exe folder>/<exe name>_Data.
         static string DefaultDataPath()

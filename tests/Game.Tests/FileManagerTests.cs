@@ -18,7 +18,6 @@ public class FileManagerTests
         string root = Path.Combine(Path.GetTempPath(), "fm-" + Guid.NewGuid().ToString("N"));
         UnityEngine.Application.SetDataPath(root);
         Directory.CreateDirectory(UnityEngine.Application.streamingAssetsPath);
-        Directory.CreateDirectory(UnityEngine.Application.persistentDataPath);
         return root;
     }
 

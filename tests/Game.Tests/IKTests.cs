@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;
 using Xunit;
@@ -13,22 +16,30 @@ public class IKTests
         return go;
     }
 
-    // G19: head, hands and finger muscles received for a remote avatar are applied in LateUpdate, the
-    // legs reaching for the "Ground" layer only.
+    // A VRM 1.0 file: one node a leg bone, at these places in glTF's right-handed space, named as VRM
+    // models name them, and the humanoid extension that maps the bones to the nodes.
+    static string Vrm()
+    {
+        string json = @"{'asset': {'version': '2.0'}, 'extensionsUsed': ['VRMC_vrm'], 'scene': 0, 'scenes': [{'nodes': [0, 1, 2, 3]}],
+            'nodes': [{'name': 'J_Bip_L_UpperLeg', 'translation': [0.1, 0.9, 0]}, {'name': 'J_Bip_L_Foot', 'translation': [0.1, 0.1, 0]},
+                      {'name': 'J_Bip_R_UpperLeg', 'translation': [-0.1, 0.9, 0]}, {'name': 'J_Bip_R_Foot', 'translation': [-0.1, 0.1, 0]}],
+            'extensions': {'VRMC_vrm': {'humanoid': {'humanBones': {'leftUpperLeg': {'node': 0}, 'leftFoot': {'node': 1},
+                                                                    'rightUpperLeg': {'node': 2}, 'rightFoot': {'node': 3}}}}}}".Replace('\'', '"');
+        byte[] chunk = Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) / 4 * 4));
+        string path = Path.Combine(Path.GetTempPath(), "Remote" + Guid.NewGuid().ToString("N") + ".vrm");
+        File.WriteAllBytes(path, new[] { 0x46546C67, 2, 20 + chunk.Length, chunk.Length, 0x4E4F534A }.SelectMany(BitConverter.GetBytes).Concat(chunk).ToArray());
+        return path;
+    }
+
+    // G19: head, hands and finger muscles received for a remote avatar (a VRM loaded as the game loads
+    // one) are applied in LateUpdate, the legs reaching for the "Ground" layer only.
     [Fact]
     public void RemoteAvatarFollowsHeadHandsMusclesAndGround()
     {
         Player.Reset();
-        var body = new GameObject("Remote");
-        var animator = body.AddComponent<Animator>();
-        animator.avatar = new Avatar();
-        foreach (var (bone, x, y) in new[] { (HumanBodyBones.LeftUpperLeg, -0.1f, 0.9f), (HumanBodyBones.LeftFoot, -0.1f, 0.1f),
-                                             (HumanBodyBones.RightUpperLeg, 0.1f, 0.9f), (HumanBodyBones.RightFoot, 0.1f, 0.1f) })
-        {
-            new GameObject(bone.ToString()).transform.SetParent(body.transform);
-            body.transform.Find(bone.ToString()).position = new Vector3(x, y, 0);
-            animator.avatar.humanBones[bone] = bone.ToString();
-        }
+        FileManager.OpenExistVrmFileWithPath(Vrm());
+        GameObject body = FileManager.vrmObj;
+        var animator = body.GetComponent<Animator>();
         Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(10, 1, 10), 0);                  // not Ground: ignored
         Box("Step", new Vector3(0.3f, 0.25f, 0), new Vector3(0.5f, 0.5f, 1), LayerMask.NameToLayer("Ground"));
         var ik = body.AddComponent<RemoteIKTargetFollowForLua>();
