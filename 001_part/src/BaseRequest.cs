@@ -39,16 +39,16 @@ public abstract class BaseRequest
     {
         if (SingletonMonobehaviour<GameController>.GetInstance().netData.isPhotonServer)
         {
-            if (SingletonMonobehaviour<PhotonController>.GetInstance().requestDict.ContainsKey(operationCode))
+            if (!SingletonMonobehaviour<PhotonController>.GetInstance().requestDict.ContainsKey(operationCode))
             {
                 return;
             }
-            SingletonMonobehaviour<PhotonController>.GetInstance().AddRequest(this);
+            SingletonMonobehaviour<PhotonController>.GetInstance().RemoveRequest(this);
 
         }
         else
         {
-            // On the custom-controller path, removal happens only when the code is registered.
+            // Removal happens only when the code is registered.
             if (!SingletonMonobehaviour<NetController>.GetInstance().requestDict.ContainsKey(operationCode))
             {
                 return;

@@ -71,8 +71,11 @@ public class GenericSyncRequest : MonoBehaviour
             {
                 syncRequest.DefaultRequest(data);
                 // The pool clears the dictionary on release, so the send must not keep a reference
-                // to it.
-                dataPool.Release(data);
+                // to it. The pool is not thread-safe, so it is used under the lock.
+                lock (dataLock)
+                {
+                    dataPool.Release(data);
+                }
             }
             // With sleepTime 0 the thread only yields its time slice, so it polls continuously.
             Thread.Sleep(sleepTime);

@@ -262,8 +262,8 @@ public class NetController : SingletonMonobehaviour<NetController> {
             readBuff.CheckAndMoveBytes();
             lock(messageTranslatorList){
                 messageTranslatorList.Add(messageTranslator);
+                msgCount ++;
             }
-            msgCount ++;
             //处理粘包
             if(readBuff.Length > 2){
                 OnReceiveData();
@@ -307,6 +307,9 @@ public class NetController : SingletonMonobehaviour<NetController> {
         catch(SocketException ex)
         {
             Debug.LogWarning(ex.ToString());
+            lock(writeQueue){
+                writeQueue.Clear();
+            }
             isConnectionError = true;
         }
     }
@@ -354,8 +357,7 @@ public class NetController : SingletonMonobehaviour<NetController> {
     }
     public void MsgUpdate()
     {
-        // msgCount is also changed on socket threads without the lock, so the queue check below is
-        // the real guard.
+        // msgCount is read here without the lock, so the queue check below is the real guard.
         if(msgCount == 0)
         return;
         for(int i = 0;i < MAX_MESSAGE_FIRE;i ++){

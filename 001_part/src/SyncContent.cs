@@ -9,7 +9,7 @@ public class SyncContent : MonoBehaviour
 {
     /// <summary>
     /// Other code writes these JSON strings. The thread sends each non-empty value and then clears
-    /// it, so a value goes out once.
+    /// it unless a newer one was written meanwhile, so a value goes out once.
     /// </summary>
     public string syncPositionDataJsonStr = "";
     public string syncAnimationdataJsonStr = "";
@@ -59,27 +59,31 @@ public class SyncContent : MonoBehaviour
     // 同步位置
     private void SyncPosition()
     {
-        if (string.IsNullOrEmpty(syncPositionDataJsonStr))
+        string json = syncPositionDataJsonStr;
+        if (string.IsNullOrEmpty(json))
         {
             return;
         }
         // parameterCodeDict must contain "SyncPositionData", or the lookup throws on the
         // background thread.
-        Dictionary<byte, object> data = new Dictionary<byte, object>() { { SingletonMonobehaviour<GameController>.GetInstance().parameterCodeDict["SyncPositionData"], syncPositionDataJsonStr } };
+        Dictionary<byte, object> data = new Dictionary<byte, object>() { { SingletonMonobehaviour<GameController>.GetInstance().parameterCodeDict["SyncPositionData"], json } };
         syncPositionRequest.DefaultRequest(data);
-        syncPositionDataJsonStr = "";
+        // Cleared only if no newer value was written during the send.
+        Interlocked.CompareExchange(ref syncPositionDataJsonStr, "", json);
     }
 
     // 同步动画
     private void SyncAnimation()
     {
-        if (string.IsNullOrEmpty(syncAnimationdataJsonStr))
+        string json = syncAnimationdataJsonStr;
+        if (string.IsNullOrEmpty(json))
         {
             return;
         }
         // parameterCodeDict must contain "SyncAnimationData" as well.
-        Dictionary<byte, object> data = new Dictionary<byte, object>() { { SingletonMonobehaviour<GameController>.GetInstance().parameterCodeDict["SyncAnimationData"], syncAnimationdataJsonStr } };
+        Dictionary<byte, object> data = new Dictionary<byte, object>() { { SingletonMonobehaviour<GameController>.GetInstance().parameterCodeDict["SyncAnimationData"], json } };
         syncAnimationRequest.DefaultRequest(data);
-        syncAnimationdataJsonStr = "";
+        // Cleared only if no newer value was written during the send.
+        Interlocked.CompareExchange(ref syncAnimationdataJsonStr, "", json);
     }
 }

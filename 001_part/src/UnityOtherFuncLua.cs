@@ -53,7 +53,11 @@ public class UnityOtherFuncLua : MonoBehaviour{
     #region Animator
     private void OnAnimatorMove()
     {
-        onAnimatorMove?.Invoke();
+        // Defining this method takes root motion over, so with no handler it is applied as before.
+        if(onAnimatorMove != null)
+        onAnimatorMove();
+        else
+        GetComponent<Animator>()?.ApplyBuiltinRootMotion();
     }
     public void AddOrRemoveAnimatorMoveAction(Action func, bool isAdd = true)
     {
@@ -307,11 +311,14 @@ public class UnityOtherFuncLua : MonoBehaviour{
     }
     /// <summary>
     /// Having an OnRenderImage method at all makes Unity route the camera image through it. If no
-    /// handler is registered, nothing is copied into destination.
+    /// handler is registered, the image is copied into destination unchanged.
     /// </summary>
     private void OnRenderImage(RenderTexture source, RenderTexture destination)
     {
-        onRenderImage?.Invoke(source, destination);
+        if(onRenderImage != null)
+        onRenderImage(source, destination);
+        else
+        Graphics.Blit(source, destination);
     }
     public void AddOrRemoveRenderImageAction(Action<RenderTexture, RenderTexture> func, bool isAdd = true)
     {

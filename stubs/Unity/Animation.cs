@@ -27,6 +27,8 @@ namespace UnityEngine
     {
         public Avatar avatar { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        // This player plays no animation clips, so there is no root motion to apply.
+        public void ApplyBuiltinRootMotion() { }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) =>
             avatar != null && avatar.humanBones.TryGetValue(humanBoneId, out string bone) ? Find(transform, bone) : null;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -130,6 +131,16 @@ end"));
         foreach (string k in new[] { "update", "down", "trigger", "click", "focus", "stopped" })
             Assert.Equal(2, counts[k]);
         Assert.False(counts.ContainsKey("destroy"));
+        // With no render-image handler the camera image still reaches its destination.
+        var (image, screen, pixel) = (new RenderTexture(1, 1, 0), new RenderTexture(1, 1, 0), new Texture2D(1, 1));
+        pixel.SetPixels(new[] { Color.red });
+        Graphics.Blit(pixel, image);
+        typeof(UnityOtherFuncLua).GetMethod("OnRenderImage", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(go.GetComponent<UnityOtherFuncLua>(), new object[] { image, screen });
+        pixel.SetPixels(new[] { Color.blue });
+        RenderTexture.active = screen;
+        pixel.ReadPixels(new Rect(0, 0, 1, 1), 0, 0);
+        Assert.Equal(Color.red, pixel.GetPixels()[0]);
         bind(go, true);
         UnityEngine.Object.Destroy(go);
         Player.Frame();
