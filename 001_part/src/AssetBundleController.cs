@@ -39,9 +39,10 @@ public partial class AssetBundleController : SingletonMonobehaviour<AssetBundleC
 
     /// <summary>
     /// Dependencies are loaded before the requested bundle so its assets can resolve references
-    /// into them. Repeated calls for the same name load nothing new.
+    /// into them. Repeated calls for the same name load nothing new. With andItself false only the
+    /// dependencies are loaded.
     /// </summary>
-    private void LoadAssetBundle(string assetBundleName) {
+    private void LoadAssetBundle(string assetBundleName, bool andItself = true) {
         if (mainAssetBundle == null) {
             // The main bundle is named after the build platform and holds the manifest that lists
             // every bundle's dependencies.
@@ -57,7 +58,7 @@ public partial class AssetBundleController : SingletonMonobehaviour<AssetBundleC
                 assetBundleDictonary.Add(allDependencies[i], assetBundle);
             }
         }
-        if (!assetBundleDictonary.ContainsKey(assetBundleName)) {
+        if (andItself && !assetBundleDictonary.ContainsKey(assetBundleName)) {
             assetBundle = AssetBundle.LoadFromFile(AssetBundlePathUrl + assetBundleName);
             assetBundleDictonary.Add(assetBundleName, assetBundle);
         }
@@ -172,10 +173,15 @@ public partial class AssetBundleController : SingletonMonobehaviour<AssetBundleC
     /// made with isDone true.
     /// </summary>
     private IEnumerator ReallyLoadSceneAsync(string assetBundleName, string sceneName, System.Action<AssetBundleCreateRequest> assetBundleAction, System.Action<AsyncOperation> sceneManagerAction) {
+        LoadAssetBundle(assetBundleName, false);
         AssetBundleCreateRequest assetBundleCreateRequest = AssetBundle.LoadFromFileAsync(AssetBundlePathUrl + assetBundleName);
         while (!assetBundleCreateRequest.isDone) {
             assetBundleAction?.Invoke(assetBundleCreateRequest);
             yield return null;
+        }
+        // Tracked like the other loads, so later loads and UnLoad find it.
+        if (!assetBundleDictonary.ContainsKey(assetBundleName)) {
+            assetBundleDictonary.Add(assetBundleName, assetBundleCreateRequest.assetBundle);
         }
 
         // The default mode is Single, which replaces every loaded scene.

@@ -63,8 +63,7 @@ namespace UnityEngine
 
         public static AssetBundleCreateRequest LoadFromFileAsync(string path)
         {
-            LoadFromFile(path);
-            return new AssetBundleCreateRequest();
+            return new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
         }
 
         public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
@@ -115,6 +114,7 @@ namespace UnityEngine
     {
         readonly int frame = Time.frameCount;
         public override bool isDone => Time.frameCount > frame;
+        public AssetBundle assetBundle { get; internal set; }
     }
 
     public partial class AssetBundleRequest : AsyncOperation

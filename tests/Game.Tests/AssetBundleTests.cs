@@ -13,7 +13,7 @@ public class AssetBundleTests
         Player.Reset();
         Application.SetDataPath(Path.Combine(Path.GetTempPath(), "AssetBundleTests" + Guid.NewGuid().ToString("N")));
         Directory.CreateDirectory(Application.streamingAssetsPath);
-        Write("StandaloneWindows", "{'AssetBundleManifest': {'type': 'AssetBundleManifest', 'dependencies': {'prefabs': ['data'], 'data': []}}}");
+        Write("StandaloneWindows", "{'AssetBundleManifest': {'type': 'AssetBundleManifest', 'dependencies': {'prefabs': ['data'], 'data': [], 'scenes': ['data']}}}");
         Write("prefabs", "{'Cube': {'type': 'GameObject', 'name': 'Cube', 'children': [{'name': 'Face'}]}, 'Controller': {'type': 'RuntimeAnimatorController'}}");
         Write("data", "{'NetData': {'type': 'NetData', 'serverPort': 9000}}");
         Write("scenes", "{'Museum': {'type': 'Scene', 'objects': [{'name': 'Hall'}]}}");
@@ -68,5 +68,16 @@ public class AssetBundleTests
         Assert.True(bundleCalls >= 1 && sceneCalls >= 1);
         Assert.Equal("Museum", SceneManager.GetActiveScene().name);
         Assert.Same(controller, AssetBundleController.GetInstance());
+
+        // The scene's bundle is tracked and its dependencies loaded first, so later loads find both.
+        controller.ClearAssetBundle();
+        GameObject hall = GameObject.Find("Hall");
+        controller.LoadSceneAsync("scenes", "Museum", null, null);
+        Assert.True(Player.RunUntil(() => hall == null && GameObject.Find("Hall") != null));
+        Delete("data");
+        Assert.Equal(9000, controller.LoadRes<NetData>("data", "NetData").serverPort);
+        controller.UnLoad("scenes");
+        controller.LoadScene("scenes", "Museum", LoadSceneMode.Additive);
+        Assert.Empty(Debug.Lines);
     }
 }
