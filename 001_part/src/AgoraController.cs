@@ -94,8 +94,8 @@ public class AgoraController : MonoBehaviour
     }
 
     /// <summary>
-    /// valueName is matched against fixed strings, and unknown names are ignored. For MicVolume and
-    /// AllVolume, the value is passed to the engine unchanged.
+    /// valueName is matched against fixed strings, and unknown names are ignored. For MicVolume,
+    /// StreamingVolume and AllVolume, the value is passed to the engine unchanged.
     /// </summary>
     public void OnSettingValueChange(string valueName, int value)
     {
@@ -113,7 +113,7 @@ public class AgoraController : MonoBehaviour
                     
                     // The volume is applied only to the first entry in currentScreenShareUIdList.
                     // Other active shares are not changed.
-                    rtcEngineEx.AdjustUserPlaybackSignalVolume(Convert.ToUInt32(currentScreenShareUIdList[0] - 900000), (value / 100));
+                    rtcEngineEx.AdjustUserPlaybackSignalVolume(Convert.ToUInt32(currentScreenShareUIdList[0] - 900000), value);
                 }
                 break;
             case "AllVolume":
@@ -221,8 +221,8 @@ public class AgoraController : MonoBehaviour
         string deviceId = null;
         audioDeviceManager.GetPlaybackDeviceInfo(ref deviceName, ref deviceId);
 
-        // This compares option text, which is the device name, with the device id. When nothing
-        // matches, GetDropdownValue falls back to index 0.
+        // GetPlaybackDeviceInfo fills the id first and the name second, so deviceId here holds the
+        // name that the option text shows. When nothing matches, GetDropdownValue falls back to index 0.
         audioPlaybackDeviceSelect.value = GetDropdownValue(optionDatas, deviceId);
     }
 
@@ -400,7 +400,7 @@ public class AgoraController : MonoBehaviour
         ScreenCaptureSourceInfo[] sourcesInfo = rtcEngineEx.GetScreenCaptureSources(szThumb, szIcon, true);
 
         // Each option text has the form "type: name-title | sourceId". StartShare splits on '|'
-        // and reads the second part back as the id.
+        // and reads the last part back as the id.
         windowIdSelectDD.AddOptions(sourcesInfo.Select(w => new Dropdown.OptionData($"{w.type}: {w.sourceName}-{w.sourceTitle} | {w.sourceId}")).ToList());
     }
 
@@ -441,38 +441,38 @@ public class AgoraController : MonoBehaviour
         }
 
         // Window sources are parsed as a 64-bit window id, and every other type as a 32-bit
-        // display id. A parse failure is only logged.
+        // display id. A parse failure is logged and the share does not start.
         if (windowId.Contains("ScreenCaptureSourceType_Window"))
         {
             try
             {
                 // The parsed text keeps the space that follows '|'. UInt64.Parse accepts leading
                 // whitespace.
-                string uid = windowId.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[1];
+                string uid = windowId.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Last();
 
                 rtcEngineEx.StartScreenCaptureByWindowId(UInt64.Parse(uid));
             }
             catch (System.Exception e)
             {
                 Debug.Log(e.Message);
+                return;
             }
         }
         else
         {
             try
             {
-                uint uid = uint.Parse(windowId.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[1]);
+                uint uid = uint.Parse(windowId.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Last());
 
                 rtcEngineEx.StartScreenCaptureByDisplayId(uid, default(Rectangle), new ScreenCaptureParameters { captureMouseCursor = true, frameRate = 30 });
             }
             catch (System.Exception e)
             {
                 Debug.Log(e.Message);
+                return;
             }
         }
 
-        // This runs even when parsing failed above, so the share connection can still join without
-        // a capture.
         ScreenShareJoinChannel();
     }
 
@@ -684,8 +684,9 @@ internal class UserEventHandler : IRtcEngineEventHandler
             }, connection);
 
             // Once maximumShare shares are on screen, further shares are ignored. They are not
-            // queued, so they will not appear when a slot frees up later.
-            if (agoraController.currentScreenShareUIdList.Count >= agoraController.maximumShare)
+            // queued, so they will not appear when a slot frees up later. A share already listed is
+            // skipped, as this client's share connection reports it too.
+            if (agoraController.currentScreenShareUIdList.Count >= agoraController.maximumShare || agoraController.currentScreenShareUIdList.Contains(Convert.ToInt32(uid)))
             {
                 return;
             }

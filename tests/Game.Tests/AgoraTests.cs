@@ -152,6 +152,8 @@ public class AgoraTests
         Assert.Equal(0, engine.UserPlaybackSignalVolume[2000001]);
         agora.OnSettingValueChange("StreamingVolume", 0);
         Assert.Equal(0, engine.UserPlaybackSignalVolume[100007]);
+        agora.OnSettingValueChange("StreamingVolume", 60);
+        Assert.Equal(60, engine.UserPlaybackSignalVolume[100007]);
         view = FindChildGameObject.FindChildRecursively(agora.screen2D, "2000001");
         Assert.Equal(new Vector3(1, 0, 0), view.localPosition);
         Assert.Equal(VIDEO_SOURCE_TYPE.VIDEO_SOURCE_REMOTE, view.GetComponent<VideoSurface>().SourceType);
@@ -189,6 +191,14 @@ public class AgoraTests
         agora.StartShare();
         Assert.Null(engine.ScreenCapture);
         Assert.Contains("Input string was not in a correct format.", Debug.Lines);
-        Assert.Contains(RtcEngine.Members, m => m.Connection.localUid == 1000007);
+        Assert.DoesNotContain(RtcEngine.Members, m => m.Connection.localUid == 1000007);
+
+        // A window title with '|'; a listed remote share that the share connection reports again.
+        window.sourceTitle = "a | b";
+        agora.PrepareScreenCaptureBtn();
+        agora.maximumShare = 3;
+        agora.StartShare();
+        Assert.Same(window, engine.ScreenCapture);
+        Assert.Equal(new[] { 2000002, 1000007 }, agora.currentScreenShareUIdList);
     }
 }
