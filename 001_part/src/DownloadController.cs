@@ -254,13 +254,17 @@ public class DownloadController : MonoBehaviour {
 
     /// <summary>
     /// Parses the downloaded bytes as a VRM model and hands the resulting GameObject and its
-    /// taskNumber to the all-players subscribers.
+    /// taskNumber to the all-players subscribers. Errors are logged, as on the single-player path.
     /// </summary>
     public async Task RuntimeDownloadAllVrm(UnityWebRequest unityWebRequest, int taskNumber) {
-        IAwaitCaller awaitCaller = new RuntimeOnlyAwaitCaller();
-        GameObject vrmObj = (await Vrm10.LoadBytesAsync(unityWebRequest.downloadHandler.data, true, ControlRigGenerationOption.Generate, true, awaitCaller)).gameObject;
+        try {
+            IAwaitCaller awaitCaller = new RuntimeOnlyAwaitCaller();
+            GameObject vrmObj = (await Vrm10.LoadBytesAsync(unityWebRequest.downloadHandler.data, true, ControlRigGenerationOption.Generate, true, awaitCaller)).gameObject;
 
-        downloadAllAvatarCallback?.Invoke(vrmObj, taskNumber);
+            downloadAllAvatarCallback?.Invoke(vrmObj, taskNumber);
+        } catch (Exception e) {
+            Debug.LogError(e);
+        }
     }
     
     

@@ -188,16 +188,18 @@ public class OssVrmTests
             dc.AddOrRemoveAvatarDownloadCallbackFunc(removed, false);
             dc.AddOrRemoveAvatarDownloadCallbackFunc1((g, n) => alone.Add((g, n)), true);
 
-            dc.RegisterTask(url + "a.vrm", "", 4);
-            dc.ExecuteRequest(null, dc.ActionByOnceEndDownloadForAllPlayersAvatar, false);
-            Assert.True(Player.RunUntil(() => all.Count == 1, 5));
-            dc.RegisterTask(url + "bad.vrm", "", 4);
-            dc.RegisterTask(url + "a.vrm", "", 4);
-            dc.ExecuteRequest(null, dc.ActionByOnceEndDownloadForAlonePlayerAvatar, false);
-            Assert.True(Player.RunUntil(() => alone.Count == 1 && Logged().Any(l => l.Contains("SchemaException")), 5));
+            var paths = new Action<UnityEngine.Networking.UnityWebRequest, int>[] { dc.ActionByOnceEndDownloadForAllPlayersAvatar, dc.ActionByOnceEndDownloadForAlonePlayerAvatar };
+            for (int i = 0; i < 2; i++)
+            {
+                // On both paths a model that fails to parse is logged, and the next one still loads.
+                dc.RegisterTask(url + "bad.vrm", "", 4);
+                dc.RegisterTask(url + "a.vrm", "", 4);
+                dc.ExecuteRequest(null, paths[i], false);
+                Assert.True(Player.RunUntil(() => all.Count + alone.Count == i + 1 && Logged().Count(l => l.Contains("SchemaException")) == i + 1, 5));
+            }
 
             (GameObject avatar, int task) = all.Single();
-            Assert.Equal((1, 3), (task, alone.Single().Item2));
+            Assert.Equal((2, 4), (task, alone.Single().Item2));
             Assert.True(avatar.GetComponent<Animator>() && avatar.GetComponent<Vrm10Instance>());
             Assert.Equal(new UnityEngine.Vector3(-1, 2, 3), avatar.transform.Find("Hips").localPosition);
             Transform head = avatar.transform.Find("Hips/Head");
