@@ -225,4 +225,10 @@ public class RemoteIKTargetFollowForLua : MonoBehaviour
 
         UpdateRightHand(rightHandPos, rightHandRot);
     }
+
+    // The pose handler holds native memory until it is disposed.
+    private void OnDestroy()
+    {
+        poseHandler?.Dispose();
+    }
 }

@@ -89,7 +89,7 @@ public class iOSInputTest : MonoBehaviour
 
                 case TouchPhase.Ended:
                     OnObjectTap(touch); // 添加点击事件处理
-                    break;
+                    goto case TouchPhase.Canceled; // a lift releases like a cancel
 
                 case TouchPhase.Canceled:
                     isPressing = false;

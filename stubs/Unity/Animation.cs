@@ -64,6 +64,9 @@ namespace UnityEngine
         public HumanPoseHandler(Avatar avatar, Transform root) =>
             kept = poses.GetValue(root, r => new[] { new HumanPose { bodyRotation = Quaternion.identity, muscles = new float[MuscleCount] } });
 
+        // The pose lives in managed memory here, so there is nothing to free.
+        public void Dispose() { }
+
         public void GetHumanPose(ref HumanPose humanPose)
         {
             if (humanPose.muscles == null || humanPose.muscles.Length != MuscleCount)
