@@ -82,19 +82,25 @@ public class FileManager
 
         if (!string.IsNullOrEmpty(strPath))
         {
-            // The whole file is read into one array; the (int) cast below assumes the file is
-            // under 2 GB.
-            FileStream fileStream = File.Open(strPath, FileMode.Open, FileAccess.Read);
-            fileStream.Seek(0, SeekOrigin.Begin);
-            byte[] bytes = new byte[fileStream.Length];
-            fileStream.Read(bytes, 0, (int)fileStream.Length);
-            fileStream.Close();
-            fileStream.Dispose();
-            // The closer thread is stopped on both paths, success and cancel, so it never outlives
-            // the dialog.
-            threadRunning = false;
-            thread.Abort();
-            return bytes;
+            try
+            {
+                // The whole file is read into one array; the (int) cast below assumes the file is
+                // under 2 GB.
+                using FileStream fileStream = File.Open(strPath, FileMode.Open, FileAccess.Read);
+                fileStream.Seek(0, SeekOrigin.Begin);
+                byte[] bytes = new byte[fileStream.Length];
+                fileStream.Read(bytes, 0, (int)fileStream.Length);
+                fileStream.Close();
+                fileStream.Dispose();
+                return bytes;
+            }
+            finally
+            {
+                // The closer thread is stopped on both paths, success and cancel, and when the read
+                // fails, so it never outlives the dialog.
+                threadRunning = false;
+                thread.Abort();
+            }
         }
         threadRunning = false;
         thread.Abort();
@@ -231,7 +237,7 @@ public class FileManager
 
         if (File.Exists(path))
         {
-            FileStream fs = new FileStream(path, FileMode.Open);
+            using FileStream fs = new FileStream(path, FileMode.Open);
             BinaryReader br = new BinaryReader(fs, Encoding.UTF8);
             // Expects a length-prefixed string as written by SaveStringToBinaryFile; a missing
             // file gives null.
@@ -548,8 +554,13 @@ public class FileManager
     /// <returns></returns>
     public static async Task<GameObject> OpenExistVRMFileWithPath()
     {
-        // The dialog runs on a thread-pool thread so it does not freeze Unity's main thread.
-        string vrmPath = await Task.Run(() => MyThreadFunction(cancellationTokenSource.Token, " |*.vrm"), cancellationTokenSource.Token);
+        // The dialog runs on its own STA thread, as file dialogs need, so it does not freeze Unity's
+        // main thread.
+        TaskCompletionSource<string> picked = new TaskCompletionSource<string>();
+        Thread dialogThread = new Thread(() => picked.SetResult(MyThreadFunction(cancellationTokenSource.Token, " |*.vrm"))) { IsBackground = true };
+        dialogThread.SetApartmentState(ApartmentState.STA);
+        dialogThread.Start();
+        string vrmPath = await picked.Task;
         if (!string.IsNullOrEmpty(vrmPath))
         {
             // The VRM load resumes on the caller's context after the path is picked.
@@ -560,7 +571,8 @@ public class FileManager
     }
     /// <summary>
     /// Shows the file dialog with the same "Oops" closer as OpenExistFile; if anything fails,
-    /// including cancellation, the path is "" (or whatever was picked before the failure).
+    /// including cancellation, the error is logged and the path is "" (or whatever was picked
+    /// before the failure).
     /// </summary>
     private static string MyThreadFunction(CancellationToken cancellationToken, string fileSuffix)
     {
@@ -583,26 +595,33 @@ public class FileManager
             threadRunning = true;
             thread.Start();
 
-            using (OpenFileDialog ofd = new OpenFileDialog())
+            try
             {
-                ofd.Filter = fileSuffix;
-                if (ofd.ShowDialog() == DialogResult.OK)//OnOK
+                using (OpenFileDialog ofd = new OpenFileDialog())
                 {
-                    outPutPath = ofd.FileName;
+                    ofd.Filter = fileSuffix;
+                    if (ofd.ShowDialog() == DialogResult.OK)//OnOK
+                    {
+                        outPutPath = ofd.FileName;
+                    }
                 }
             }
-            threadRunning = false;
-            // The closer thread is stopped before the second cancel check, so cancelling does not
-            // leave it running.
-            thread.Abort();
+            finally
+            {
+                threadRunning = false;
+                // The closer thread is stopped before the second cancel check, and when the dialog
+                // fails, so neither leaves it running.
+                thread.Abort();
+            }
 
             // 检查是否已被取消，如果是则抛出 OperationCanceledException
             cancellationToken.ThrowIfCancellationRequested();
 
             return outPutPath;
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Debug.LogError(e);
         }
 
         return outPutPath;

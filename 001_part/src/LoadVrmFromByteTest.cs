@@ -31,7 +31,10 @@ public class LoadVrmFromByteTest : MonoBehaviour
             // pose.
             avatar.GetComponent<Animator>().runtimeAnimatorController = SingletonMonobehaviour<AssetBundleController>.GetInstance().LoadRes<RuntimeAnimatorController>("animator", "AvatarShowController");
 
-            // Each load creates a new 416x500 texture with a 24-bit depth buffer.
+            // Each load creates a new 416x500 texture with a 24-bit depth buffer and releases the
+            // one the previous load made.
+            if (selectAvatarShowImg.texture is RenderTexture previous)
+                previous.Release();
             RenderTexture renderTexture = new RenderTexture(416, 500, 24);
             renderTexture.Create();
             selectAvatarShowImg.texture = renderTexture;

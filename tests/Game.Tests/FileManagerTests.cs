@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using UnityEngine;
 using Xunit;
@@ -116,6 +118,49 @@ public class FileManagerTests
         Assert.Equal(file, Assert.Single(shown));
         using (Answer(null, shown))
             Assert.Null(FileManager.OpenExistFile(out string none, "All|*.*"));
+    }
+
+    static int Threads() => System.Diagnostics.Process.GetCurrentProcess().Threads.Count;
+
+    // A locked chosen file makes OpenExistFile's read throw; a filter the dialog refuses makes the async
+    // open's dialog throw, which gives "". Either way the closer thread stops: the thread count comes back.
+    [Fact]
+    public void FailuresStopTheCloserThread()
+    {
+        UnityEngine.Player.Reset();
+        string file = Path.Combine(NewDataPath(), "locked.bin");
+        File.WriteAllBytes(file, new byte[] { 1 });
+        int before = Threads();
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        using (Answer(file, new List<string>()))
+            Assert.Throws<IOException>(() => FileManager.OpenExistFile(out string path, "All|*.*"));
+        Assert.True(SpinWait.SpinUntil(() => Threads() <= before, 2000));
+        var show = typeof(FileManager).GetMethod("MyThreadFunction", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.Equal("", show.Invoke(null, new object[] { CancellationToken.None, "no bar" }));
+        Assert.True(SpinWait.SpinUntil(() => Threads() <= before, 2000));
+    }
+
+    // The async VRM open shows its dialog on an STA thread, as file dialogs need; Cancel gives null.
+    [Fact]
+    public void OpenExistVrmFileShowsItsDialogOnAnStaThread()
+    {
+        UnityEngine.Player.Reset();
+        Task<GameObject> open = FileManager.OpenExistVRMFileWithPath();
+        ApartmentState? state = null;
+        for (int i = 0; state == null && i < 200; i++, Thread.Sleep(50))
+            try
+            {
+                Form dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().First(f => f.Visible);
+                dialog.Invoke((Action)(() =>
+                {
+                    state = Thread.CurrentThread.GetApartmentState();
+                    dialog.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text == "Cancel").PerformClick();
+                }));
+            }
+            catch (InvalidOperationException) { }                                              // no dialog yet
+        Assert.True(open.Wait(10000));
+        Assert.Null(open.Result);
+        Assert.Equal(ApartmentState.STA, state);
     }
 
     // GetOpenFileName of the stand-in answers "cancelled": the buffer given comes back unchanged.
