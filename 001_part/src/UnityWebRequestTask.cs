@@ -56,26 +56,29 @@ public class UnityWebRequestTask : BaseDownload<UnityWebRequest, int>, IAwaitabl
     }
 
     /// <summary>
-    /// Same sequence as Start, but on a worker thread with no frame yield between progress calls.
+    /// Same sequence as Start, as a Task on the calling (main) thread: each await comes back to it a frame later.
     /// </summary>
-    public override Task StartInTask()
+    public override async Task StartInTask()
     {
         //开始任务
-        return Task.Run(() =>
+        if (useSave)
         {
-            var operation = uwr.SendWebRequest();
+            uwr.downloadHandler = new DownloadHandlerFile(savePath);
+        }
 
-            while (!uwr.isDone)
-            {
-                actionBySending?.Invoke(uwr, taskNumber);
-            }
+        var operation = uwr.SendWebRequest();
 
-            if (uwr.isDone)
-            {
-                actionByOnceEnd?.Invoke(uwr, taskNumber);
-                completionSource.TrySetResult(uwr.downloadHandler.data);
-                uwr.Dispose();
-            }
-        });
+        while (!uwr.isDone)
+        {
+            actionBySending?.Invoke(uwr, taskNumber);
+            await Task.Yield();
+        }
+
+        if (uwr.isDone)
+        {
+            actionByOnceEnd?.Invoke(uwr, taskNumber);
+            completionSource.TrySetResult(useSave ? (uwr.error == null ? System.IO.File.ReadAllBytes(savePath) : null) : uwr.downloadHandler.data);
+            uwr.Dispose();
+        }
     }
 }

@@ -73,9 +73,10 @@ public class UpdateDownload : MonoBehaviour
         {
             UnityWebRequest uwrVersiontDatasCache = UnityWebRequest.Get(versionFilesDownloadPath);
             yield return uwrVersiontDatasCache.SendWebRequest();
-            if (uwrVersiontDatasCache.isDone)
+            if (uwrVersiontDatasCache.error == null)
             {
                 string json = uwrVersiontDatasCache.downloadHandler.text;
+                uwrVersiontDatasCache.Dispose();
                 string localJson = File.ReadAllText(versionDataPath);
                 List<VersionData> newRecord = JsonConvert.DeserializeObject<List<VersionData>>(json);
                 List<VersionData> localRecord = JsonConvert.DeserializeObject<List<VersionData>>(localJson);
@@ -89,7 +90,7 @@ public class UpdateDownload : MonoBehaviour
                     {
                         uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
                         yield return uwrVersiontDatasCache.SendWebRequest();
-                        if (uwrVersiontDatasCache.isDone)
+                        if (uwrVersiontDatasCache.error == null)
                         {
                             byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
                             BinaryFormatter bf = new BinaryFormatter();
@@ -113,6 +114,7 @@ public class UpdateDownload : MonoBehaviour
                         {
                             Debug.LogWarning(uwrVersiontDatasCache.error);
                         }
+                        uwrVersiontDatasCache.Dispose();
                     }
                     else
                     {
@@ -137,7 +139,7 @@ public class UpdateDownload : MonoBehaviour
                         {
                             uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
                             yield return uwrVersiontDatasCache.SendWebRequest();
-                            if (uwrVersiontDatasCache.isDone)
+                            if (uwrVersiontDatasCache.error == null)
                             {
                                 byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
                                 BinaryFormatter bf = new BinaryFormatter();
@@ -158,7 +160,7 @@ public class UpdateDownload : MonoBehaviour
                                     {
                                         if (onlineAssetDataDict.ContainsKey(key))
                                         {
-                                            if (localAssetDataDict[key] != onlineAssetDataDict[key])
+                                            if (key != "UploadDate" && localAssetDataDict[key] != onlineAssetDataDict[key])
                                             {
                                                 downloadController.RegisterTask(assetBundleFilesDownloadPath + key, Application.streamingAssetsPath + "/" + key, 1);
                                             }
@@ -184,6 +186,7 @@ public class UpdateDownload : MonoBehaviour
                             {
                                 Debug.LogWarning(uwrVersiontDatasCache.error);
                             }
+                            uwrVersiontDatasCache.Dispose();
                         }
                         else
                         {
@@ -194,7 +197,7 @@ public class UpdateDownload : MonoBehaviour
                             }
                             uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
                             yield return uwrVersiontDatasCache.SendWebRequest();
-                            if (uwrVersiontDatasCache.isDone)
+                            if (uwrVersiontDatasCache.error == null)
                             {
                                 byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
                                 BinaryFormatter bf = new BinaryFormatter();
@@ -206,7 +209,10 @@ public class UpdateDownload : MonoBehaviour
                                 }
                                 foreach (var assetName in onlineAssetDataDict.Keys)
                                 {
-                                    downloadController.RegisterTask(assetBundleFilesDownloadPath + assetName, Application.streamingAssetsPath + "/" + assetName, 1);
+                                    if (assetName != "UploadDate")
+                                    {
+                                        downloadController.RegisterTask(assetBundleFilesDownloadPath + assetName, Application.streamingAssetsPath + "/" + assetName, 1);
+                                    }
                                 }
 
                                 downloadPanel.ShowComfirmLine();
@@ -215,9 +221,15 @@ public class UpdateDownload : MonoBehaviour
                             {
                                 Debug.LogWarning(uwrVersiontDatasCache.error);
                             }
+                            uwrVersiontDatasCache.Dispose();
                         }
                     }
                 }
+            }
+            else
+            {
+                Debug.LogWarning(uwrVersiontDatasCache.error);
+                uwrVersiontDatasCache.Dispose();
             }
         }
     }

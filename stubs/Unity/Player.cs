@@ -28,6 +28,9 @@ namespace UnityEngine
             public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
         }
 
+        // For tests that run the frames themselves: awaits on the calling thread come back to the player, as in Run.
+        public static void EnterMainThread() => SynchronizationContext.SetSynchronizationContext(mainThread);
+
         public static bool QuitRequested { get; internal set; }
         // What the headless screen has shown (objects that became active, texts that changed), also printed.
         public static readonly List<string> Screen = new List<string>();

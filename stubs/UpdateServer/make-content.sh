@@ -1,7 +1,7 @@
 #!/bin/sh
 # Makes the generated files of the update server stand-in's content folder: assetDatas.bin (a BinaryFormatter
-# Dictionary<string, string> from each asset's path under content/ to its MD5, plus UploadDate), the UploadDate
-# file, and Version-Windows/LastVersion.zip for the downloader (LastVersion/compression.json and versionData.json).
+# Dictionary<string, string> from each asset's path under content/ to its MD5, plus UploadDate), and
+# Version-Windows/LastVersion.zip for the downloader (LastVersion/compression.json and versionData.json).
 # Usage: stubs/UpdateServer/make-content.sh [upload date]   (needs mono-devel's mcs)
 set -e
 content=$(cd "$(dirname "$0")/content" && pwd)
@@ -25,12 +25,11 @@ static class MakeContent
         foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
         {
             string key = file.Substring(root.Length + 1).Replace('\\', '/');
-            if (key == "assetDatas.bin" || key == "UploadDate" || key == "versionData.json" || key.StartsWith("Version-Windows/")) continue;
+            if (key == "assetDatas.bin" || key == "versionData.json" || key.StartsWith("Version-Windows/")) continue;
             using (var md5 = MD5.Create()) assetDatas[key] = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(file))).Replace("-", "");
         }
         assetDatas["UploadDate"] = date;
         using (var stream = File.Create(Path.Combine(root, "assetDatas.bin"))) new BinaryFormatter().Serialize(stream, assetDatas);
-        File.WriteAllText(Path.Combine(root, "UploadDate"), date);
 
         string zip = Path.Combine(root, "Version-Windows", "LastVersion.zip");
         Directory.CreateDirectory(Path.GetDirectoryName(zip));

@@ -134,6 +134,24 @@ public class OssVrmTests
     }
 
     [Fact]
+    public void StartInTaskSavesTheBodyOnThePlayersThread()
+    {
+        Player.Reset();
+        Player.EnterMainThread();
+        string dir = Temp();
+        int thread = 0;
+        using (Serve(new Dictionary<string, byte[]> { ["d.bin"] = new byte[] { 1, 2, 3 } }, out string url))
+        {
+            var web = new UnityWebRequestTask(url + "d.bin", P(dir, "d.bin"), 8, true, null, (w, n) => thread = Thread.CurrentThread.ManagedThreadId);
+            web.StartInTask();
+            Assert.True(Player.RunUntil(() => web.GetAwaiter().IsCompleted, 5));
+            Assert.Equal(new byte[] { 1, 2, 3 }, web.GetAwaiter().GetResult());
+        }
+        Assert.Equal(Thread.CurrentThread.ManagedThreadId, thread);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(P(dir, "d.bin")));
+    }
+
+    [Fact]
     public async Task OssUploaderStoresTextFilesAndStreams()
     {
         Player.Reset();

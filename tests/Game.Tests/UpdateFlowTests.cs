@@ -155,6 +155,7 @@ public class UpdateFlowTests : IDisposable
         Assert.True(Player.RunUntil(() => GameController.GetInstance().checkedForUpdate));
         Assert.Equal(File.ReadAllText(Path.Combine(server, "netdata")), File.ReadAllText(Local("netdata")));
         Assert.True(File.Exists(Local("animator")));
+        Assert.False(File.Exists(Local("UploadDate")));
         Assert.Equal("function Begin() end", File.ReadAllText(Local("Lua/Main.lua")));
     }
 
@@ -169,6 +170,20 @@ public class UpdateFlowTests : IDisposable
         Player.Click("Yes");
         Assert.True(Player.RunUntil(() => GameController.GetInstance().checkedForUpdate));
         Assert.True(File.Exists(Local("Lua/CodeCollections.lua")) && File.Exists(Local("StandaloneWindows")));
+        Assert.False(File.Exists(Local("UploadDate")));
+    }
+
+    [Theory]
+    [InlineData("versionData.json", false)]
+    [InlineData("assetDatas.bin", false)]
+    [InlineData("assetDatas.bin", true)]
+    public void AFailedRequestIsLoggedAndNothingIsParsed(string missing, bool local)
+    {
+        if (local) Copy(server, Application.streamingAssetsPath);
+        File.Delete(Path.Combine(server, missing));
+        StartScene();
+        Assert.True(Player.RunUntil(() => Debug.Lines.Contains("Warning: HTTP/1.1 404 Not Found")));
+        Assert.DoesNotContain(Debug.Lines, l => l.StartsWith("Exception"));
     }
 
     [Fact]
