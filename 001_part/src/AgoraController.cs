@@ -706,7 +706,7 @@ internal class UserEventHandler : IRtcEngineEventHandler
             }
 
             //默认拉远端流之后关闭音量
-            agoraController.GetRtcEngineEx().AdjustUserPlaybackSignalVolume((uint)uid, 0);
+            agoraController.GetRtcEngineEx().AdjustUserPlaybackSignalVolume(uid, 0);
         }
     }
 
@@ -807,7 +807,7 @@ public class AgoraVideoView
         if (is3DShare == 1)
         {
             go.transform.SetParent(screen3D);
-            go.transform.localRotation = Quaternion.Euler(new Vector3(screenShareBaseTransform._3DRotate.x, screenShareBaseTransform._3DRotate.y, screenShareBaseTransform._3DRotate.z));
+            go.transform.localRotation = Quaternion.Euler(screenShareBaseTransform._3DRotate);
             go.transform.localPosition = screenShareBaseTransform._3DLocalPosition;
             go.GetComponent<RectTransform>().sizeDelta = screenShareBaseTransform._3DSizeDelta;
 
@@ -816,7 +816,7 @@ public class AgoraVideoView
         else
         {
             go.transform.SetParent(screen2D);
-            go.transform.localRotation = Quaternion.Euler(new Vector3(screenShareBaseTransform._2DRotate.x, screenShareBaseTransform._2DRotate.y, screenShareBaseTransform._2DRotate.z));
+            go.transform.localRotation = Quaternion.Euler(screenShareBaseTransform._2DRotate);
             go.transform.localPosition = screenShareBaseTransform._2DLocalPosition;
             go.GetComponent<RectTransform>().sizeDelta = screenShareBaseTransform._2DSizeDelta;
 
@@ -840,7 +840,7 @@ public class AgoraVideoView
         {
             // The slot's y scale is multiplied by height/width, so the aspect ratio follows the
             // stream. For example, 1920x1080 gives 0.5625, and a y scale of 1 becomes 0.5625.
-            float scale = (float)height / (float)width;
+            float scale = (float)height / width;
             if (is3DShare == 1)
             {
                 videoSurface.transform.localScale = new Vector3(screenShareBaseTransform._3DLocalScale.x, screenShareBaseTransform._3DLocalScale.y * scale, screenShareBaseTransform._3DLocalScale.z);

@@ -384,10 +384,9 @@ public class NetController : SingletonMonobehaviour<NetController> {
         // Sends a ping every pingInterval seconds and closes the connection after ten intervals
         // with no pong; with the value 30, that is 300 s.
         if(Time.time - lastPingTime > pingInterval){
-            CommonRequest baseRequest = pingRequest;
             Dictionary<byte, object> requestParams = new Dictionary<byte, object>();
             requestParams.Add(SingletonMonobehaviour<GameController>.GetInstance().parameterCodeDict["Ping"], "Ping_VirtualMuseum");
-            baseRequest.DefaultRequest(requestParams);
+            pingRequest.DefaultRequest(requestParams);
             lastPingTime = Time.time;
         }
         if(Time.time - lastPongTime > pingInterval * 10){

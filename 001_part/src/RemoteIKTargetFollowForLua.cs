@@ -135,8 +135,7 @@ public class RemoteIKTargetFollowForLua : MonoBehaviour
 
         // Only yaw follows the head, eased by turnSmoothness each frame, so the head's pitch and
         // roll never tilt the body.
-        float turnCompany = rotation.y;
-        transform.rotation = Quaternion.Lerp(transform.rotation, Quaternion.Euler(transform.eulerAngles.x, turnCompany, transform.eulerAngles.z), turnSmoothness);
+        transform.rotation = Quaternion.Lerp(transform.rotation, Quaternion.Euler(transform.eulerAngles.x, rotation.y, transform.eulerAngles.z), turnSmoothness);
         head.SetPositionAndRotation(position, Quaternion.Euler(rotation));
 
         UpdateLegIK();
@@ -199,9 +198,8 @@ public class RemoteIKTargetFollowForLua : MonoBehaviour
 
         // 更新本地人形姿态的身体位置和旋转，使其与其父变换相对应
         // 调整输入坐标，使它们相对于人体姿势处理程序的变换位置，确保位置计算与触发它的角色对齐
-        Vector3 newPositionForInputPosition = transform.position;
         // HumanPose body position and rotation are expressed relative to the animator's transform.
-        humanPose.bodyPosition = animator.transform.InverseTransformPoint(newPositionForInputPosition);
+        humanPose.bodyPosition = animator.transform.InverseTransformPoint(transform.position);
         humanPose.bodyRotation = Quaternion.Inverse(animator.transform.rotation) * transform.rotation;
 
         // 动画师一旦更新了骨骼姿态，我们就必须覆盖它
