@@ -557,7 +557,7 @@ public class FileManager
         // The dialog runs on its own STA thread, as file dialogs need, so it does not freeze Unity's
         // main thread.
         TaskCompletionSource<string> picked = new TaskCompletionSource<string>();
-        Thread dialogThread = new Thread(() => picked.SetResult(MyThreadFunction(cancellationTokenSource.Token, " |*.vrm"))) { IsBackground = true };
+        Thread dialogThread = new Thread(() => picked.SetResult(ShowOpenFileDialog(cancellationTokenSource.Token, " |*.vrm"))) { IsBackground = true };
         dialogThread.SetApartmentState(ApartmentState.STA);
         dialogThread.Start();
         string vrmPath = await picked.Task;
@@ -574,7 +574,7 @@ public class FileManager
     /// including cancellation, the error is logged and the path is "" (or whatever was picked
     /// before the failure).
     /// </summary>
-    private static string MyThreadFunction(CancellationToken cancellationToken, string fileSuffix)
+    private static string ShowOpenFileDialog(CancellationToken cancellationToken, string fileSuffix)
     {
         string outPutPath = "";
 

@@ -70,16 +70,16 @@ public static class InputCheckTool
     /// <summary>  
     /// 用于控制InputField输入长度。 
     /// </summary>
-    /// <param name="i">限制长度，由调用方法方提供，能确定UI显示.</param>
+    /// <param name="maxLength">限制长度，由调用方法方提供，能确定UI显示.</param>
     /// <param name="input">用于判断的字符串.</param> 
     /// <returns>经过限制的字符串.</returns>  
-    public static string SetTextlength(int i, string input)
+    public static string SetTextlength(int maxLength, string input)
     {
-        //如果当前输入的长度大于i，截取子字符串，否则直接返回输入值
-        if (input.Length > i)
+        //如果当前输入的长度大于maxLength，截取子字符串，否则直接返回输入值
+        if (input.Length > maxLength)
         {
-            // Cuts the text to i characters first; the 15-char line break is applied after.
-            input = input.Substring(0, i) + "";
+            // Cuts the text to maxLength characters first; the 15-char line break is applied after.
+            input = input.Substring(0, maxLength);
         }
 
         //如果当前输入的长度超出15个字符，则在第15个字符后插入换行符

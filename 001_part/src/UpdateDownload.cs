@@ -71,12 +71,12 @@ public class UpdateDownload : MonoBehaviour
         }
         else
         {
-            UnityWebRequest uwrVersiontDatasCache = UnityWebRequest.Get(versionFilesDownloadPath);
-            yield return uwrVersiontDatasCache.SendWebRequest();
-            if (uwrVersiontDatasCache.error == null)
+            UnityWebRequest uwr = UnityWebRequest.Get(versionFilesDownloadPath);
+            yield return uwr.SendWebRequest();
+            if (uwr.error == null)
             {
-                string json = uwrVersiontDatasCache.downloadHandler.text;
-                uwrVersiontDatasCache.Dispose();
+                string json = uwr.downloadHandler.text;
+                uwr.Dispose();
                 string localJson = File.ReadAllText(versionDataPath);
                 List<VersionData> newRecord = JsonConvert.DeserializeObject<List<VersionData>>(json);
                 List<VersionData> localRecord = JsonConvert.DeserializeObject<List<VersionData>>(localJson);
@@ -88,11 +88,11 @@ public class UpdateDownload : MonoBehaviour
                 {
                     if (!Directory.Exists(Application.streamingAssetsPath))
                     {
-                        uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
-                        yield return uwrVersiontDatasCache.SendWebRequest();
-                        if (uwrVersiontDatasCache.error == null)
+                        uwr = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
+                        yield return uwr.SendWebRequest();
+                        if (uwr.error == null)
                         {
-                            byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
+                            byte[] bytes = uwr.downloadHandler.data;
                             BinaryFormatter bf = new BinaryFormatter();
                             bf.Binder = new AssetDataBinder();
                             Dictionary<string, string> onlineAssetDataDict;
@@ -112,14 +112,14 @@ public class UpdateDownload : MonoBehaviour
                         }
                         else
                         {
-                            Debug.LogWarning(uwrVersiontDatasCache.error);
+                            Debug.LogWarning(uwr.error);
                         }
-                        uwrVersiontDatasCache.Dispose();
+                        uwr.Dispose();
                     }
                     else
                     {
-                        DirectoryInfo direction = new DirectoryInfo(Application.streamingAssetsPath);
-                        List<FileInfo> fileInfoLocal = direction.GetFiles().ToList();
+                        DirectoryInfo directory = new DirectoryInfo(Application.streamingAssetsPath);
+                        List<FileInfo> fileInfoLocal = directory.GetFiles().ToList();
                         bool hasAssetDatas = false;
                         for (int i = 0; i < fileInfoLocal.Count; i++)
                         {
@@ -137,11 +137,11 @@ public class UpdateDownload : MonoBehaviour
                         }
                         if (hasAssetDatas)
                         {
-                            uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
-                            yield return uwrVersiontDatasCache.SendWebRequest();
-                            if (uwrVersiontDatasCache.error == null)
+                            uwr = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
+                            yield return uwr.SendWebRequest();
+                            if (uwr.error == null)
                             {
-                                byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
+                                byte[] bytes = uwr.downloadHandler.data;
                                 BinaryFormatter bf = new BinaryFormatter();
                                 bf.Binder = new AssetDataBinder();
                                 Dictionary<string, string> onlineAssetDataDict;
@@ -184,9 +184,9 @@ public class UpdateDownload : MonoBehaviour
                             }
                             else
                             {
-                                Debug.LogWarning(uwrVersiontDatasCache.error);
+                                Debug.LogWarning(uwr.error);
                             }
-                            uwrVersiontDatasCache.Dispose();
+                            uwr.Dispose();
                         }
                         else
                         {
@@ -195,11 +195,11 @@ public class UpdateDownload : MonoBehaviour
                                 File.Delete(Application.streamingAssetsPath + "/" + fileInfoLocal[i].Name);
                                 fileInfoLocal.Remove(fileInfoLocal[i]);
                             }
-                            uwrVersiontDatasCache = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
-                            yield return uwrVersiontDatasCache.SendWebRequest();
-                            if (uwrVersiontDatasCache.error == null)
+                            uwr = UnityWebRequest.Get(assetBundleFilesDownloadPath + "assetDatas.bin");
+                            yield return uwr.SendWebRequest();
+                            if (uwr.error == null)
                             {
-                                byte[] bytes = uwrVersiontDatasCache.downloadHandler.data;
+                                byte[] bytes = uwr.downloadHandler.data;
                                 BinaryFormatter bf = new BinaryFormatter();
                                 bf.Binder = new AssetDataBinder();
                                 Dictionary<string, string> onlineAssetDataDict;
@@ -219,17 +219,17 @@ public class UpdateDownload : MonoBehaviour
                             }
                             else
                             {
-                                Debug.LogWarning(uwrVersiontDatasCache.error);
+                                Debug.LogWarning(uwr.error);
                             }
-                            uwrVersiontDatasCache.Dispose();
+                            uwr.Dispose();
                         }
                     }
                 }
             }
             else
             {
-                Debug.LogWarning(uwrVersiontDatasCache.error);
-                uwrVersiontDatasCache.Dispose();
+                Debug.LogWarning(uwr.error);
+                uwr.Dispose();
             }
         }
     }

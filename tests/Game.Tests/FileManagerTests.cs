@@ -36,7 +36,7 @@ public class FileManagerTests
         }
     }
 
-    // G15: ".fun" files in the three roots, pictures to sprites and textures and back, conversions.
+    // ".fun" files in the three roots, pictures to sprites and textures and back, conversions.
     [Fact]
     public void FilesAndImagesRoundTrip()
     {
@@ -103,7 +103,7 @@ public class FileManagerTests
         return timer;
     }
 
-    // G15: OpenExistFile shows the open dialog, then the chosen path, and gives the file's bytes (its
+    // OpenExistFile shows the open dialog, then the chosen path, and gives the file's bytes (its
     // closer thread calling the native stand-in meanwhile); Cancel gives null.
     [Fact]
     public void OpenExistFileReadsTheChosenFile()
@@ -135,7 +135,7 @@ public class FileManagerTests
         using (Answer(file, new List<string>()))
             Assert.Throws<IOException>(() => FileManager.OpenExistFile(out string path, "All|*.*"));
         Assert.True(SpinWait.SpinUntil(() => Threads() <= before, 2000));
-        var show = typeof(FileManager).GetMethod("MyThreadFunction", BindingFlags.NonPublic | BindingFlags.Static);
+        var show = typeof(FileManager).GetMethod("ShowOpenFileDialog", BindingFlags.NonPublic | BindingFlags.Static);
         Assert.Equal("", show.Invoke(null, new object[] { CancellationToken.None, "no bar" }));
         Assert.True(SpinWait.SpinUntil(() => Threads() <= before, 2000));
     }
