@@ -1,4 +1,4 @@
-// G10 voice chat, G11 screen sharing: AgoraController as the game joins it (GameController's Agora settings,
+// Voice chat, screen sharing: AgoraController as the game joins it (GameController's Agora settings,
 // the Lua join callback), on the in-process Agora stand-in; a second engine plays a remote user.
 using System.Collections.Generic;
 using System.IO;

@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// G9 asset bundles: AssetBundleController over bundles in the plain JSON asset format in StreamingAssets.
+// Asset bundles: AssetBundleController over bundles in the plain JSON asset format in StreamingAssets.
 public class AssetBundleTests
 {
     static AssetBundleController Controller()

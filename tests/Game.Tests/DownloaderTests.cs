@@ -12,13 +12,13 @@ using Xunit;
 
 public class DownloaderTests
 {
-    // D1: the built downloader, run as a user runs it in a game folder, fetches LastVersion.zip from a
+    // The built downloader, run as a user runs it in a game folder, fetches LastVersion.zip from a
     // server on 127.0.0.1, extracts it by compression.json into TallaRo_Data, starts TallaRo.exe and deletes the zip.
     [Fact]
     public void DownloaderUpdatesGameFolderAndStartsGame()
     {
         UnityEngine.Player.Reset();
-        string root = Path.Combine(Path.GetTempPath(), "D1-" + Guid.NewGuid().ToString("N"), "root");
+        string root = Path.Combine(Path.GetTempPath(), "downloader-" + Guid.NewGuid().ToString("N"), "root");
         string data = Path.Combine(root, "TallaRo_Data");
         string manager = Path.Combine(data, "VersionManager");
         Directory.CreateDirectory(manager);

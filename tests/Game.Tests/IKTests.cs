@@ -31,7 +31,7 @@ public class IKTests
         return path;
     }
 
-    // G19: head, hands and finger muscles received for a remote avatar (a VRM loaded as the game loads
+    // Head, hands and finger muscles received for a remote avatar (a VRM loaded as the game loads
     // one) are applied in LateUpdate, the legs reaching for the "Ground" layer only.
     [Fact]
     public void RemoteAvatarFollowsHeadHandsMusclesAndGround()

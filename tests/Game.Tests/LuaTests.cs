@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// G5 Lua (LuaController, LuaBeginning, LuaBeginTest, StructHelper, CallProperty) and G16 Lua event bridges.
+// Lua (LuaController, LuaBeginning, LuaBeginTest, StructHelper, CallProperty) and Lua event bridges.
 public class LuaTests
 {
     // A fresh scene with a LuaController, and these Lua files in a temporary StreamingAssets/Lua.

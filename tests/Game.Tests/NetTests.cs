@@ -9,8 +9,8 @@ using ExitGames.Client.Photon;
 using UnityEngine;
 using Xunit;
 
-// G6 TCP connection (NetController over the game server stand-in or a raw listener), G7 Photon connection,
-// G8 requests and sync senders, G23 GameController.OnThreadCallService.
+// TCP connection (NetController over the game server stand-in or a raw listener), Photon connection,
+// requests and sync senders, GameController.OnThreadCallService.
 public class NetTests
 {
     // The scene after the update check (bundles with NetData, Lua files), then GameController's own start-up.

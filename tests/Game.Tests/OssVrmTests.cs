@@ -1,4 +1,4 @@
-// G12 OSS download, G13 OSS upload, G14 avatars, on the OSS folder store and the UniVRM stand-in.
+// OSS download, OSS upload, avatars, on the OSS folder store and the UniVRM stand-in.
 using System;
 using System.Collections.Generic;
 using System.IO;

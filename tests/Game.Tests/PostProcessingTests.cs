@@ -4,7 +4,7 @@ using Xunit;
 
 public class PostProcessingTests
 {
-    // G20: Start adds a Depth of Field to the volume's profile, enabled and overriding the focus distance.
+    // Start adds a Depth of Field to the volume's profile, enabled and overriding the focus distance.
     [Fact]
     public void StartAddsDepthOfFieldToTheVolume()
     {

@@ -32,7 +32,7 @@ public class TouchTests
         return image;
     }
 
-    // G18: iOSInputTest highlights the image held long enough, resets the images when a touch begins
+    // iOSInputTest highlights the image held long enough, resets the images when a touch begins
     // off them or is cancelled off the active one, and a tap on the magnifying button turns it.
     [Fact]
     public void InputTestHighlightsResetsAndTurns()
@@ -62,7 +62,7 @@ public class TouchTests
         Assert.Equal(15f, cube.transform.eulerAngles.y, 3);
     }
 
-    // G18: iOSRaycastHelper_1 reports taps and one long press on hits, the release after a long press
+    // iOSRaycastHelper_1 reports taps and one long press on hits, the release after a long press
     // only on a CanTrigger collider, and skips touches over the UI.
     [Fact]
     public void RaycastHelper1ReportsTapLongPressAndRelease()
@@ -97,7 +97,7 @@ public class TouchTests
         Assert.Single(Debug.Lines, l => l.StartsWith("[Tap]"));
     }
 
-    // G18: iOSRaycastHelper_2 caches what a touch's start hits, and nothing on a miss.
+    // iOSRaycastHelper_2 caches what a touch's start hits, and nothing on a miss.
     [Fact]
     public void RaycastHelper2CachesTheHitOfATouchStart()
     {

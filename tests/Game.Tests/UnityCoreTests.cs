@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// G17 UI helpers, G21 LeanAudioStream, G22 HttpClientPool.
+// UI helpers, LeanAudioStream, HttpClientPool.
 public class UnityCoreTests
 {
     static T Ui<T>(string name, Transform parent = null) where T : Component

@@ -12,7 +12,7 @@ using Xunit;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 
-// G1 start-up, G2 update check and asset download, G3 new version hand-off, G4 after the update: the example's
+// Start-up, update check and asset download, new version hand-off, after the update: the example's
 // start scene with its DownloadPanel prefab, against a copy of the update server's content served on 127.0.0.1.
 public class UpdateFlowTests : IDisposable
 {
